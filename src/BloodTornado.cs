@@ -384,7 +384,7 @@ namespace PeakRoguelike
         private static Vector3? DownMountain(List<Character> alive)
         {
             var nearest = alive.OrderBy(c => c.Center.y).First().Center;
-            var climb = Squad.UpMountain(flat: false);
+            var climb = Squad.UpMountain(summit: false);
             if (climb == null) return null;
             var from = climb.Value;
             var dir = Vector3.ProjectOnPlane(nearest - from, Vector3.up);
@@ -582,7 +582,7 @@ namespace PeakRoguelike
         // the squad climbs toward.
         private static Vector3? TowerMiddle(List<Character> alive)
         {
-            var toMiddle = Squad.UpMountain(flat: true);
+            var toMiddle = Squad.UpMountain(summit: true);
             if (toMiddle == null) return null;
             var from = toMiddle.Value;
             var nearest = alive.OrderBy(c => c.Center.y).First().Center;
@@ -693,7 +693,7 @@ namespace PeakRoguelike
         // extra lift.
         static void ThrowUphill(Character c)
         {
-            var climb = Squad.UpMountain(flat: false);
+            var climb = Squad.UpMountain(summit: false);
             if (climb == null) return;
             var up = climb.Value;
             var parts = c.refs?.ragdoll?.partList;

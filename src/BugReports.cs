@@ -14,6 +14,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 
 namespace PeakRoguelike;
+using Player = Photon.Realtime.Player;
 
 /// <summary>
 /// In-game bug reports. Each player's machine collects its OWN evidence (screenshot, log, config) into
@@ -41,7 +42,7 @@ internal class BugReports : MonoBehaviourPunCallbacks, IOnEventCallback
     /// </summary>
     internal static void Install()
     {
-        Logger.Listeners.Add(ring);
+        BepInEx.Logging.Logger.Listeners.Add(ring);
         GameObject go = new("PEAK Roguelike - Bug Reports");
         DontDestroyOnLoad(go);
         go.hideFlags = HideFlags.HideAndDontSave;

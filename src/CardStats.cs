@@ -85,7 +85,7 @@ namespace PeakRoguelike
                     if (spool != null)
                     {
                         float spacing = TreePatches.RopeSpacing(spool);
-                        int? segments = Stats.RopeSegments(spool.isAntiRope, lv, br, spool.ropeStartFuel, spacing);
+                        float? segments = Stats.RopeSegments(spool.isAntiRope, lv, br, spool.ropeStartFuel, spacing);
                         string kind = spool.isAntiRope ? "floating rope" : "rope";
                         // With no segment count, the card shows the starting fuel, plus a per-rope
                         // length capped at Rope.MaxSegments segments.

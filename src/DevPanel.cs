@@ -591,7 +591,7 @@ internal class DevPanel : MonoBehaviour {
         Row(Toggle("Moon every night", ModConfig.DevMoonEveryNight), Toggle("Moon on pickup", ModConfig.DevMoonOnPickup));
         Row(B("Relic order: " + RelicShuffle.Label(ModConfig.StatueOrder.Value),
             () => { RelicShuffle.Cycle(1); Rebuild(); },
-            ModConfig.StatueOrder.Value == StatueOrder.Fixed ? ButtonColor : RedColor));
+            ModConfig.StatueOrder.Value == StatueOrder.Off ? ButtonColor : RedColor));
         Row(B("Amulet cards: " + (ModConfig.AmuletCardsWhen.Value == AmuletCards.OnPickup ? "on pickup" : "on read (not default)"),
             () => { ModConfig.AmuletCardsWhen.Value = ModConfig.AmuletCardsWhen.Value == AmuletCards.OnPickup ? AmuletCards.OnRead : AmuletCards.OnPickup; Rebuild(); },
             ModConfig.AmuletCardsWhen.Value == AmuletCards.OnRead ? RedColor : ButtonColor),

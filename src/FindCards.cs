@@ -68,7 +68,7 @@ internal static class FindCards
             {
                 if (!CurioRelics.OnShore) return true; // Not on the shore: the press goes through.
                 // Already holding one and done choosing: the press goes through.
-                if (CurioRelics.Mine != CurioId.None && !CurioRelics.StillChoosing) return true;
+                if (CurioRelics.Mine != Curio.None && !CurioRelics.StillChoosing) return true;
                 CurioRelics.ShowCard(__instance, interactor, ck);
                 return false;
             }

@@ -254,7 +254,7 @@ internal class Fusion : MonoBehaviour
         // ingredient".
         try
         {
-            return Trees.Classify(item) == TreeId.Plain &&
+            return Trees.Classify(item) == TreeId.None &&
                 Recipes.Any(r => r.Ingredients.Any(i => i.Match(item)));
         }
         catch

@@ -6,6 +6,8 @@ using UnityEngine;
 
 namespace PeakRoguelike
 {
+    using Player = Photon.Realtime.Player;
+
     // We watch who's here with the mod: if anyone joins without
     // "prl.build" in their player properties, say so - to you once,
     // and to the host on a window we own, because that's the one that

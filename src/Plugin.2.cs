@@ -15,6 +15,7 @@ using Zorro.Core;
 using PhotonHashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace PeakRoguelike;
+using Player = Photon.Realtime.Player;
 
 // Everyone carries out what the run ended with. The details ride along in the custom properties of
 // the usual results event, which everyone gets when the game ends, and the victory screen reads

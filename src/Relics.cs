@@ -418,7 +418,7 @@ namespace PeakRoguelike {
                 StillValid = () => Player.localPlayer != null,
                 OnConfirm = i => {
                     var def = options[i];
-                    RunState.SetRelic(def.Gem, def.Trigger, shared: true);
+                    RunState.SetRelic(def.Gem, def.Trigger, isShared: true);
                     Hud.Banner(GemName(def.Gem).ToUpperInvariant(), def.Name, GemColor(def.Gem), "");
                     Plugin.Log.LogInfo($"Bound shared relic {def.Name}{(later ? " (reopened)" : "")}.");
                     if (!later) Net.SharedDone();

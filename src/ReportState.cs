@@ -143,8 +143,8 @@ internal static class ReportState
                 var pos = chr == null ? "no scout" :
                     $"at {chr.Center}{(me != null && !p.IsLocal ? $", {Vector3.Distance(me.Center, chr.Center):0}u from me" : "")}" +
                     $"{(chr.data.dead ? ", dead" : "")}";
-                // A "*" marks a relic flagged as lost.
-                var relics = string.Join(" ", RunState.RelicsOf(p).Select(r => $"{r.Gem}{(r.Lost ? "*" : "")}"));
+                // A "*" marks a relic that is cursed.
+                var relics = string.Join(" ", RunState.RelicsOf(p).Select(r => $"{r.Gem}{(r.Cursed ? "*" : "")}"));
                 var curio = CurioRelics.Of(p);
                 L($"{p.NickName} (#{p.ActorNumber}{(p.IsMasterClient ? ", host" : "")}): {build}; {pos}" +
                   $"{(relics.Length > 0 ? "; relics " + relics : "")}" +

@@ -435,7 +435,7 @@ namespace PeakRoguelike
                     def.Name, def.Desc + "\nFires on: " + RelicTriggerNames.Label(t)));
             }
             // The vanilla starting relic comes after the gems.
-            if (card.Curio != CurioRelics.Id.None)
+            if (card.Curio != Curio.None)
             {
                 var tex = Items.Icon(CurioRelics.ItemOf(card.Curio));
                 if (tex != null) art.Add((tex, Color.white, CurioRelics.Name(card.Curio),
@@ -493,7 +493,7 @@ namespace PeakRoguelike
             var afterIcons = rowGap + iconRows * pitch + 10f * u;
             var items = new List<string> { "BEST ITEMS" };
             if (card.Items.Count == 0) items.Add("<alpha=#99>none");
-            items.AddRange(card.Items.Select(i => $"{i.item}  <alpha=#99>Lv {i.level}<alpha=#FF>"));
+            items.AddRange(card.Items.Select(i => $"{i.name}  <alpha=#99>Lv {i.level}<alpha=#FF>"));
             if (card.Fusions.Count > 0) { items.Add(""); items.Add("FUSED"); items.AddRange(card.Fusions); }
             var climb = new List<string>
             {

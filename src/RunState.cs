@@ -8,6 +8,8 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace PeakRoguelike {
+    using Player = Photon.Realtime.Player;
+
     /// <summary>
     /// Per-run progress: skill levels, relic binding, crafts, storage, etc. Published over the
     /// room so other players can see where everyone stands. Wiped on a fresh run.

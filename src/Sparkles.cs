@@ -40,7 +40,7 @@ namespace PeakRoguelike
         private const float W = 470f, H = 620f;
 
         public static Sparkles Add(RectTransform card, Color color, float rate, float speed,
-            float size, float alpha, bool arrows = false)
+            float size, float alpha = 1f, bool arrows = false)
         {
             var rt = Ui.Rect(card, "Sparkles");
             rt.sizeDelta = new Vector2(W, H);

@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Photon.Pun;
 using Photon.Realtime;
+using Zorro.Core;
 
 namespace PeakRoguelike;
 
@@ -95,7 +96,7 @@ internal static class Squad
     /// <summary>
     /// Holders with no living character, or who are safe or veiled, are dropped.
     /// </summary>
-    public static List<Character> Holders() => RunState.RelicHolders().Where(h => h.count > 0).Select(h => Of(h.seat))
+    public static List<Character> Holders() => RunState.RelicHolders().Where(h => h.count > 0).Select(h => Of(h.p))
         .Where(c => c != null && !Sanctuary.Safe(c) && !Veiled(c)).Select(c => c).ToList();
     public static List<Character> Marked() => Pursued();
 

@@ -88,7 +88,7 @@ internal class Stacks : MonoBehaviourPunCallbacks
             var all = Items.Database
                 .Where(i => i != null && i != prefab)
                 .Select(i => (item: i, kind: KindOf(i)))
-                .Append((prefab, kind));
+                .Append((item: prefab, kind));
             Plugin.Log.LogInfo("Stackable: " + string.Join(", ", all
                 .Where(x => x.kind != StackKind.None)
                 .Select(x => x.item.gameObject.name).OrderBy(n => n)));

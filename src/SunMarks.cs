@@ -60,7 +60,7 @@ internal static class SunMarks
         // The first item with this icon is taken, so items that share an icon also share the mark.
         var item = Items.Database.FirstOrDefault(i => i != null && Items.Icon(i) == card.Icon);
         // Curio relic items are never marked.
-        if (item == null || CurioRelics.KindOf(item) != CurioRelic.None
+        if (item == null || CurioRelics.KindOf(item) != Curio.None
             || KindOf(item) != red) return;
         card.Body += $"\n<b><color=#FF4A3A>The {Suns.ColorName(red).ToLowerInvariant()} sun weakens this.</color></b>";
     }

@@ -218,7 +218,7 @@ namespace PeakRoguelike
             // Sugar-rush marked items keep neutral factors.
             if (!Stats.On || item == null || SugarRush.IsMarked(item)) return (1f, 1f, 1f);
             var lv = item.GetComponent<LeveledItem>();
-            if (lv == null || lv.Tree is not (TreeId.Food or TreeId.Sports or TreeId.Medicine))
+            if (lv == null || lv.Tree is not (TreeId.Food or TreeId.SportsDrink or TreeId.Bandage))
                 return (1f, 1f, 1f);
             var (level, branch) = Stats.For(item, lv.Tree);
             return Stats.Potency(item, level, branch);

@@ -224,7 +224,7 @@ public static class Trees
         if (level >= t.MaxFor(branch)) return Gold;
         // The cycle starts at level 1: levels 1, 2 and 3 give Worn, Plain and Steel, and level 4
         // is Worn again unless it has already reached the tree's max.
-        return (level - 1) % 3 switch { 0 => Worn, 1 => Plain, _ => Steel };
+        return ((level - 1) % 3) switch { 0 => Worn, 1 => Plain, _ => Steel };
     }
 
     /// <summary>The name of the path a rung belongs to.</summary>

@@ -49,7 +49,7 @@ namespace PeakRoguelike
         }
 
         public static TMPro.TextMeshProUGUI Text(Transform parent, string name, string text,
-            TMPro.TMP_FontAsset font, float size, Color color, TMPro.TextAlignmentOptions align)
+            TMPro.TMP_FontAsset font, float size, Color color, TMPro.TextAlignmentOptions align = TMPro.TextAlignmentOptions.Center)
         {
             var t = Rect(parent, name).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
             if (font != null)

@@ -183,7 +183,7 @@ internal class Xp : MonoBehaviour
         i.shownLevel = -1;
         i.landed = k.Landed;
         i.landings.Clear();
-        i.landings.AddRange(k.Landings.Select(p => new Vector3(p.x, p.y, p.z)));
+        i.landings.AddRange(k.Landings.Select(p => new Vector3(p.x, p.z, p.xp)));
         i.saved = false;
         i.flatSince = -1f;
     }
@@ -757,7 +757,7 @@ internal class Xp : MonoBehaviour
         foreach (var offer in levels)
         {
             var spec = CrateCards.ForCarried(offer);
-            if (offer.Level >= 2 && spec.Style == ChoiceStyle.Standard) { spec.LevelUp = true; }
+            if (offer.Level >= 2 && spec.Style == CardStyle.Perk) { spec.LevelUp = true; }
             offers.Add(spec);
             // The foreach variable is fresh each pass, so each card binds its own offer.
             picks.Add(() => PickedLevel(offer));
@@ -913,7 +913,7 @@ internal class Xp : MonoBehaviour
     private static List<CardSpec> LevelCards(IEnumerable<CardSpec> cards)
     {
         var picks = cards.ToList();
-        foreach (var c in picks) { if (c.Style == ChoiceStyle.Standard) { c.LevelUp = true; } }
+        foreach (var c in picks) { if (c.Style == CardStyle.Perk) { c.LevelUp = true; } }
         return picks;
     }
 
