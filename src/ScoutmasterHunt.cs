@@ -140,6 +140,7 @@ class ScoutmasterHunt : MonoBehaviour
     void Update()
     {
         static bool Awake(Character c) => !c.data.fullyPassedOut && !c.data.dead;
+        if (Hunting && PhotonNetwork.IsMasterClient) Stares();
 
         // Steering runs at most twice a second.
         if (Time.time < nextTick) return;
@@ -218,7 +219,7 @@ class ScoutmasterHunt : MonoBehaviour
         var pool = afoot.Where(c => !spent.Contains(c)).ToList(); // watched or not: everyone's fair game
         var tier = BloodMoon.ScoutmasterTier;
         // From tier 3 he always watches. Below that he hunts only while someone afoot isn't spent.
-        var mode = tier <= 2 && pool.Count > 0 ? HuntMode.Hunter : HuntMode.Observer;
+        var mode = lungeAt != null ? HuntMode.Lunge : tier <= 2 && pool.Count > 0 ? HuntMode.Hunter : HuntMode.Observer;
         if (mode != Mode)
             Plugin.Log.LogInfo($"Scoutmaster: {Mode} -> {mode} (tier {tier}).");
         Mode = mode;

@@ -24,6 +24,7 @@ public class CharacterRagdoll : MonoBehaviour
     public List<Bodypart> partList = new List<Bodypart>();
 }
 
+[Serializable]
 public class CustomizationRefs
 {
     public Renderer[] stoneRenderers = Array.Empty<Renderer>();
@@ -56,6 +57,7 @@ public class CharacterData : MonoBehaviour
 
 public class Joint : Component { }
 
+[Serializable]
 public class CharacterRefs
 {
     public PhotonView view;
@@ -92,14 +94,13 @@ public class Character : MonoBehaviourPun
     public float GetMaxStamina() => Mathf.Max(0f, 1f - refs.afflictions.statusSum);
     public float GetTotalStamina() => data.currentStamina + data.extraStamina;
 
-    /// <summary>Builds a scout: the parts, data and refs its systems read.</summary>
-    public static Character Spawn(string name, Vector3 position, bool local, int owner = 0)
+    /// <summary>Builds a scout's body (inactive): the parts, data and refs its systems read.</summary>
+    public static Character Build(string name)
     {
         var go = new GameObject("Character [" + name + "]");
         go.SetActive(false);
-        go.transform.position = position;
+        go.layer = LayerMask.NameToLayer("Character");
         var view = go.AddComponent<PhotonView>();
-        view.OwnerActorNr = owner;
         var c = go.AddComponent<Character>();
         c.characterName = name;
         c.data = go.AddComponent<CharacterData>();
@@ -133,8 +134,18 @@ public class Character : MonoBehaviourPun
             var f = comp.GetType().GetField("character");
             if (f != null && f.FieldType == typeof(Character)) f.SetValue(comp, c);
         }
+        return c;
+    }
+
+    /// <summary>A scout in the world, owned by the given actor; the local one is the scout this game plays.</summary>
+    public static Character Spawn(string name, Vector3 position, bool local, int owner = 0)
+    {
+        var c = Build(name);
+        c.transform.position = position;
+        c.photonView.OwnerActorNr = owner;
+        c.photonView.ViewID = PhotonNetwork.AllocateViewID(false);
         if (local) localCharacter = c;
-        go.SetActive(true);
+        c.gameObject.SetActive(true);
         return c;
     }
 
@@ -271,7 +282,7 @@ public class Character : MonoBehaviourPun
         var hip = refs.hip;
         if (hip == null) return;
         var rb = hip.GetComponent<Rigidbody>();
-        if (rb == null || data.isClimbingAnything) { data.avarageVelocity = Vector3.zero; return; }
+        if (rb == null || rb.isKinematic || data.isClimbingAnything) { data.avarageVelocity = Vector3.zero; return; }
         var v = rb.velocity;
         v += refs.movement.GetGravityForce() * dt;
         v *= 1f - Mathf.Clamp01(refs.movement.drag * dt);

@@ -100,16 +100,22 @@ public class Tornado : MonoBehaviourPun
 }
 
 /// <summary>
-/// The Scoutmaster: a bot scout that walks to his target, grabs them within reach and throws them.
-/// The steps are methods of their own so the blood moon's rules can patch them.
+/// The Scoutmaster: a bot scout that walks to his target (sprinting when far), grabs them within
+/// reach and throws them; far off, he teleports closer. Each step is a method of its own so the
+/// blood moon's rules can patch it.
 /// </summary>
 public class Scoutmaster : MonoBehaviourPun
 {
     public Character character;
     public Character currentTarget;
+    /// <summary>Who has seen him since he last appeared.</summary>
     public Character discovered;
-    public float targetForcedUntil, chillForSeconds, sinceSeenTarget, throwForce = 30f, grabDistance = 2f, sprintDistance = 30f;
+    public float targetForcedUntil, chillForSeconds, throwForce = 30f, grabDistance = 2f, sprintDistance = 30f,
+        teleportDistance = 150f, walkSpeed = 4f, sprintSpeed = 8f;
     public bool isThrowing;
+    /// <summary>The fear screech under his static, and the static a scout looking at him sees.</summary>
+    public AudioSource fearScreech;
+    public float staticAmount;
     public PhotonView view => photonView;
     public bool targetForced => Time.time < targetForcedUntil;
 
@@ -123,6 +129,9 @@ public class Scoutmaster : MonoBehaviourPun
     {
         character = GetComponent<Character>();
         if (character != null) { character.isBot = character.isScoutmaster = true; character.data.isScoutmaster = true; }
+        fearScreech = gameObject.AddComponent<AudioSource>();
+        fearScreech.clip = AudioClip.Create("Scoutmaster Screech", 44100, 1, 44100, false);
+        fearScreech.loop = true;
     }
 
     [PunRPC]
@@ -132,15 +141,36 @@ public class Scoutmaster : MonoBehaviourPun
         targetForcedUntil = currentTarget != null && forceForTime > 0f ? Time.time + forceForTime : 0f;
     }
 
-    private void Update()
+    private static bool Sees(Character scout, Character him) =>
+        Vector3.Angle(scout.data.lookDirection, him.Center - scout.Head) < 70f
+        && HelperFunctions.LineCheck(scout.Head, him.Center, HelperFunctions.LayerType.TerrainMap).transform == null;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
     {
+        var me = Character.localCharacter;
+        staticAmount = me != null && character != null && Sees(me, character) ? 0.3f : 0f;
         if (!photonView.IsMine || character == null || isThrowing) return;
         if (chillForSeconds > 0f) { chillForSeconds -= Time.deltaTime; return; }
         if (currentTarget == null || currentTarget.data.dead) return;
+        if (discovered == null && Sees(currentTarget, character)) discovered = currentTarget;
         if (character.data.grabbedPlayer != null) { StartCoroutine(Throw()); return; }
         float distance = Vector3.Distance(character.Center, currentTarget.Center);
-        if (distance <= grabDistance) { TryGrab(currentTarget); return; }
-        Chase(currentTarget, distance > sprintDistance);
+        if (distance > teleportDistance) Teleport(currentTarget, 80f * 0.625f, 112f * 0.625f);
+        else if (distance <= grabDistance) TryGrab(currentTarget);
+        else Chase(currentTarget, distance > sprintDistance);
+    }
+
+    /// <summary>Appears somewhere between the two distances from the target, behind their back.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Teleport(Character target, float minDistance, float maxDistance)
+    {
+        var back = -target.data.lookDirection_Flat;
+        var dir = Quaternion.Euler(0f, UnityEngine.Random.Range(-60f, 60f), 0f) * back;
+        var spot = target.Center + dir * UnityEngine.Random.Range(minDistance, maxDistance);
+        if (Physics.Raycast(spot + Vector3.up * 50f, Vector3.down, out var hit, 200f, HelperFunctions.terrainMapMask)) spot = hit.point + Vector3.up;
+        view.RPC("WarpPlayerRPC", RpcTarget.All, spot, false);
+        discovered = null;
     }
 
     /// <summary>Walks (or sprints) toward the target.</summary>
@@ -149,7 +179,7 @@ public class Scoutmaster : MonoBehaviourPun
     {
         var to = target.Center - character.Center;
         to.y = 0f;
-        float speed = character.refs.movement.movementModifier * (sprint ? 8f : 4f);
+        float speed = character.refs.movement.movementModifier * (sprint ? sprintSpeed : walkSpeed);
         character.transform.position += to.normalized * Mathf.Min(to.magnitude, speed * Time.deltaTime);
         character.data.lookDirection = to.normalized;
     }

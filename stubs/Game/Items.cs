@@ -509,7 +509,21 @@ public class Action_MoraleBoost : ItemAction { }
 public class Action_InflictPoison : ItemAction { }
 public class Action_ConsumeAndSpawn : ItemAction { }
 public class Action_WarpToRandomPlayer : ItemAction { }
-public class Action_WarpToBiome : ItemAction { }
+/// <summary>Takes the whole squad to a section of the map (the Scout's Honor: the Void).</summary>
+public class Action_WarpToBiome : ItemAction
+{
+    public Segment segment;
+
+    public override void RunAction()
+    {
+        var map = MapHandler.Instance;
+        if (map == null || (int)segment >= map.segments.Length) return;
+        map.GoToSegment(segment);
+        var spawn = map.segments[(int)segment].reconnectSpawnPos;
+        foreach (var c in Character.AllCharacters.Where(c => c != null && !c.isBot && !c.data.dead).ToList())
+            c.WarpPlayerRPC(spawn.position, true);
+    }
+}
 public class Action_WarpRandomly : ItemAction { }
 public class Action_AddOrRemoveThorns : ItemAction { public int thornCount; }
 public class Action_ConstructableScoutCannonScroll : ItemAction { }

@@ -259,6 +259,8 @@ public class Luggage : Spawner
     public GameObject activateOnOpen;
     public Animator anim;
     public float openTime = 0.5f;
+    /// <summary>A cursed crate (Ancient Luggage) curses whoever opens it.</summary>
+    public float curse;
     public bool IsOpen => state != LuggageState.CLOSED;
     public Vector3 Center() => transform.position;
 
@@ -277,6 +279,7 @@ public class Luggage : Spawner
     public void Interact_CastFinished(Character interactor)
     {
         if (state != LuggageState.CLOSED) return;
+        if (curse > 0f && interactor != null) interactor.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, curse);
         photonView.RPC(nameof(OpenLuggageRPC), RpcTarget.All, true);
         GlobalEvents.TriggerLuggageOpened(this, interactor);
     }

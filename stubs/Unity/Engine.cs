@@ -375,6 +375,17 @@ namespace UnityEngine
                 foreach (var item in (IList)v) list.Add(Remap(item, map));
                 return list;
             }
+            // A [Serializable] class is copied with its fields, as Unity serializes it.
+            if (type.IsClass && type.IsSerializable && !(v is string) && !(v is Delegate))
+            {
+                if (map.TryGetValue(v, out var done)) return done;
+                var copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+                map[v] = copy;
+                for (var t = type; t != null && t != typeof(object); t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        f.SetValue(copy, Remap(f.GetValue(v), map));
+                return copy;
+            }
             return v;
         }
 

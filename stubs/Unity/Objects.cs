@@ -124,6 +124,8 @@ namespace UnityEngine
                 if (type == typeof(RectTransform) && transform is not RectTransform) transform.BecomeRect();
                 return transform;
             }
+            // UI components require a RectTransform, as Unity's do.
+            if ((type == typeof(Canvas) || type.IsSubclassOf(typeof(EventSystems.UIBehaviour))) && transform is not RectTransform) transform.BecomeRect();
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             components.Add(c);

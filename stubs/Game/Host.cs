@@ -1,0 +1,189 @@
+// Stand-in for the game's start and its scenes (global namespace): the title screen, the airport
+// and a mountain level with its sections, campfires, crates, statues, day and night, the HUD and
+// the Scoutmaster. The host (example/ and the tests) boots the game, loads scenes and spawns scouts
+// through these calls, as the real game and its players would.
+using System;
+using System.Linq;
+using BepInEx;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static class Game
+{
+    private static readonly Biome.BiomeType[] Biomes =
+    {
+        Biome.BiomeType.Shore, Biome.BiomeType.Tropics, Biome.BiomeType.Alpine, Biome.BiomeType.Caldera,
+        Biome.BiomeType.KilnIntro, Biome.BiomeType.Volcano, Biome.BiomeType.Caldera,
+    };
+    private static readonly SpawnPool[] Pools =
+    {
+        SpawnPool.LuggageBeach, SpawnPool.LuggageJungle, SpawnPool.LuggageTundra, SpawnPool.LuggageCaldera,
+        SpawnPool.LuggageCaldera, SpawnPool.LuggageClimber, SpawnPool.LuggageClimber,
+    };
+    private static readonly string[] Amulets = { "AmuletAmbition", "AmuletGenerosity", "AmuletInitiative", "AmuletTenacity" };
+
+    /// <summary>Each section is this far on from the last.</summary>
+    public const float SectionLength = 200f;
+
+    /// <summary>Sets BepInEx's folder, loads the game's data and goes online in a room of one.</summary>
+    public static void Boot(string bepInExRoot)
+    {
+        Paths.BepInExRootPath = bepInExRoot;
+        GameData.Load();
+        SceneManager.Builder = Build;
+        PhotonNetwork.LocalPlayer.NickName = "Scout";
+        PhotonNetwork.OfflineMode = true;
+    }
+
+    /// <summary>The local scout joins the scene: body, inventory and the game's spawn call.</summary>
+    public static Character SpawnLocal(string name = "Scout")
+    {
+        var at = SpawnPoint();
+        var c = Character.Spawn(name, at, true, PhotonNetwork.LocalPlayer.ActorNumber);
+        Player.localPlayer = Inventory(c);
+        Character.observedCharacter = c;
+        UnityEngine.Object.FindFirstObjectByType<CharacterSpawner>()?.photonView.RPC(nameof(CharacterSpawner.RPC_NewPlayerSpawn), RpcTarget.All);
+        return c;
+    }
+
+    /// <summary>Another scout joins the room and the scene (played from their own machine, not simulated here).</summary>
+    public static Character AddScout(string nickName, Vector3? at = null)
+    {
+        var p = PhotonNetwork.CurrentRoom.AddPlayer(nickName);
+        var c = Character.Spawn(nickName, at ?? SpawnPoint() + Vector3.right * 2f, false, p.ActorNumber);
+        Inventory(c);
+        return c;
+    }
+
+    private static Player Inventory(Character c)
+    {
+        var player = c.gameObject.AddComponent<Player>();
+        player.character = c;
+        c.player = player;
+        return player;
+    }
+
+    private static Vector3 SpawnPoint()
+    {
+        var map = MapHandler.Instance;
+        var spawn = map != null && map.segments.Length > 0 ? map.segments[map.currentSegment].reconnectSpawnPos : null;
+        return spawn != null ? spawn.position : Vector3.zero;
+    }
+
+    private static T Make<T>(string name, Vector3 at = default, Transform parent = null) where T : Component
+    {
+        var go = new GameObject(name);
+        if (parent != null) go.transform.SetParent(parent, false);
+        go.transform.position = at;
+        return go.AddComponent<T>();
+    }
+
+    private static void Build(string scene)
+    {
+        var camera = Make<Camera>("Main Camera", new Vector3(0f, 2f, -5f));
+        camera.tag = "MainCamera";
+        camera.gameObject.AddComponent<MainCamera>();
+        Make<AudioListener>("Listener", default, camera.transform);
+        var sun = Make<Light>("Sun", new Vector3(0f, 100f, 0f));
+        sun.type = LightType.Directional;
+        RenderSettings.sun = sun;
+        if (scene == "Title") { Make<Canvas>("Logo"); return; }
+
+        var utils = Make<GameUtils>("GameUtils");
+        utils.gameObject.AddComponent<PhotonView>();
+        utils.m_inAirport = scene == "Airport";
+        Make<GamefeelHandler>("Gamefeel");
+        var gui = GUIManager.Build();
+        Make<VersionString>("Version", default, gui.transform).gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = Application.version;
+        if (scene == "Airport")
+        {
+            BoardingPass.Build(gui.transform);
+            Finish();
+            return;
+        }
+
+        var dnm = Make<DayNightManager>("DayNight");
+        dnm.gameObject.AddComponent<PhotonView>();
+        dnm.sun = sun;
+        dnm.moon = Make<Light>("Moon", new Vector3(0f, 100f, 0f), dnm.transform);
+        dnm.earth = dnm.transform;
+        dnm.lensFlare = Make<UnityEngine.Rendering.LensFlareComponentSRP>("Flare", default, dnm.transform);
+        dnm.lensFlare.lensFlareData = ScriptableObject.CreateInstance<UnityEngine.Rendering.LensFlareDataSRP>();
+        dnm.lensFlare.lensFlareData.elements = new[] { new UnityEngine.Rendering.LensFlareDataElementSRP() };
+        Make<RunManager>("RunManager");
+        Make<CharacterSpawner>("CharacterSpawner").gameObject.AddComponent<PhotonView>();
+        Make<MountainProgressHandler>("MountainProgress");
+        Make<FogSphere>("Fog");
+        Make<MushroomZombieSpawner>("ZombieSpawner").mushroomZombiePrefab = Resources.Load<GameObject>("MushroomZombie").GetComponent<MushroomZombie>();
+
+        var map = Make<MapHandler>("Map");
+        map.segments = Enumerable.Range(0, Biomes.Length).Select(i => Section(map.transform, i)).ToArray();
+        Make<PeakSequence>("Peak", new Vector3(0f, 0f, SectionLength * (int)Segment.Peak + 150f));
+
+        var scoutmaster = Character.Build("Scoutmaster");
+        scoutmaster.transform.position = new Vector3(120f, 0f, 60f);
+        scoutmaster.gameObject.AddComponent<Scoutmaster>();
+        scoutmaster.gameObject.SetActive(true);
+        Finish();
+    }
+
+    /// <summary>One section: its ground and biome, spawn, statue, crates and the campfire at its top.</summary>
+    private static MapSegment Section(Transform map, int i)
+    {
+        float z = i * SectionLength;
+        var parent = new GameObject("Segment " + (Segment)(byte)i);
+        parent.transform.SetParent(map, false);
+        parent.transform.position = new Vector3(0f, 0f, z);
+        Make<Biome>("Biome", new Vector3(0f, 0f, z), parent.transform).biomeType = Biomes[i];
+        var spawn = new GameObject("Spawn").transform;
+        spawn.SetParent(parent.transform, false);
+        spawn.position = new Vector3(0f, 0f, z + 5f);
+
+        var statue = Make<PropSpawner_AmuletStatues>("Statue", new Vector3(10f, 0f, z + 60f), parent.transform);
+        Make<FakeItem>("Amulet", statue.transform.position + Vector3.up, statue.transform).realItemPrefab =
+            Resources.Load<GameObject>(Amulets[i % Amulets.Length]).GetComponent<Item>();
+
+        Crate<Luggage>(parent.transform, "Luggage", new Vector3(-6f, 0f, z + 20f), Pools[i], 3);
+        Crate<Luggage>(parent.transform, "Big Luggage", new Vector3(6f, 0f, z + 40f), Pools[i], 4);
+        if (i == 1) Crate<Luggage>(parent.transform, "Ancient Luggage", new Vector3(0f, 0f, z + 80f), SpawnPool.LuggageAncient | Pools[i], 3).curse = 0.1f;
+        if (i == 2) Crate<RespawnChest>(parent.transform, "Revive Statue", new Vector3(0f, 0f, z + 100f), SpawnPool.LuggageClimber, 2);
+
+        var top = new GameObject("Campfire " + i);
+        top.transform.SetParent(parent.transform, false);
+        top.transform.position = new Vector3(0f, 0f, z + SectionLength - 10f);
+        var fire = Make<Campfire>("Campfire", top.transform.position, top.transform);
+        fire.gameObject.AddComponent<PhotonView>();
+        fire.moraleBoost = new[] { ScriptableObject.CreateInstance<SFX_Instance>() };
+        return new MapSegment { biome = Biomes[i], segmentParent = parent, segmentCampfire = top, reconnectSpawnPos = spawn };
+    }
+
+    private static T Crate<T>(Transform parent, string name, Vector3 at, SpawnPool pool, int spots) where T : Luggage
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.SetParent(parent, false);
+        go.transform.position = at;
+        go.AddComponent<PhotonView>();
+        go.AddComponent<Animator>();
+        var crate = go.AddComponent<T>();
+        crate.displayName = name;
+        crate.spawnPool = pool;
+        crate.anim = go.GetComponent<Animator>();
+        for (int s = 0; s < spots; s++)
+        {
+            var spot = new GameObject("Spot " + s).transform;
+            spot.SetParent(go.transform, false);
+            spot.localPosition = new Vector3(s - spots / 2f, 1f, 1f);
+            crate.spawnSpots.Add(spot);
+        }
+        go.SetActive(true);
+        return crate;
+    }
+
+    /// <summary>A loaded scene's objects have their network views, as the game's scenes do.</summary>
+    private static void Finish()
+    {
+        foreach (var root in SceneManager.GetActiveScene().GetRootGameObjects()) PhotonNetwork.AllocateSceneViews(root);
+    }
+}
