@@ -56,6 +56,14 @@ public static class Game
         return c;
     }
 
+    /// <summary>The squad reaches a section of the map: it becomes the current one and the local scout stands at its start.</summary>
+    public static void Reach(Segment segment)
+    {
+        var map = MapHandler.Instance;
+        map.GoToSegment(segment);
+        Character.localCharacter?.WarpPlayerRPC(map.segments[(int)segment].reconnectSpawnPos.position, false);
+    }
+
     private static Player Inventory(Character c)
     {
         var player = c.gameObject.AddComponent<Player>();

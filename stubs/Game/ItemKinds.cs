@@ -224,6 +224,8 @@ public class ClimbHandle : MonoBehaviourPun
 {
     public Character hanger;
     public bool isPickaxe;
+    /// <summary>A scout takes hold of the handle and hangs from it.</summary>
+    public void Hang(Character c) { hanger = c; c.data.isClimbing = true; c.data.isGrounded = false; }
     public void Break() { if (hanger != null) hanger.data.isClimbing = false; hanger = null; PhotonNetwork.Destroy(gameObject); }
 }
 

@@ -71,7 +71,12 @@ public class DayNightManager : MonoBehaviourPun
     public float specialDaySunBlend, specialDaySkyBlend;
     public Color specialSunColor = Color.white, specialTopColor = Color.white, specialMidColor = Color.white, specialBottomColor = Color.white;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        // The level's own ambient light.
+        Shader.SetGlobalFloat("_AmbienceStrength", 1f);
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public string TimeOfDayString()
@@ -104,8 +109,17 @@ public class DayNightManager : MonoBehaviourPun
     {
         bool day = timeOfDay >= dayStart && timeOfDay < dayEnd;
         isDay = day ? 1f : 0f;
-        if (sun != null) sun.enabled = day;
-        if (moon != null) moon.enabled = !day;
+        if (sun != null)
+        {
+            sun.enabled = day;
+            sun.intensity = day ? 1f : 0f;
+            sun.color = Color.Lerp(Color.white, specialSunColor, specialDaySunBlend);
+        }
+        if (moon != null)
+        {
+            moon.enabled = !day;
+            moon.intensity = day ? 0f : 0.4f;
+        }
     }
 }
 

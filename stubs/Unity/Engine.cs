@@ -352,7 +352,9 @@ namespace UnityEngine
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsInitOnly || f.IsNotSerialized) continue;
-                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    // The host's own types keep all their state; a plug-in script keeps what Unity
+                    // serializes of it.
+                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null && type.Assembly != typeof(Engine).Assembly) continue;
                     f.SetValue(to, Remap(f.GetValue(from), map));
                 }
             }

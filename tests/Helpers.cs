@@ -1,0 +1,27 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Zorro.Core;
+
+namespace PeakRoguelike.Tests;
+
+/// <summary>What a player does with their hands: give, hold, click.</summary>
+internal static class Hands
+{
+    public static Item Prefab(string name) => ItemDatabase.Instance.itemLookup.Values.First(i => i.gameObject.name == name);
+
+    /// <summary>Puts an item in the first free pocket and takes it in hand.</summary>
+    public static Item Hold(Character me, string prefab)
+    {
+        me.player.AddItem(Prefab(prefab).itemID, null, out var slot);
+        me.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
+        return me.data.currentItem;
+    }
+
+    public static void Click(Button button) => button.OnPointerClick(new PointerEventData(EventSystem.current));
+
+    /// <summary>The open choice screen's card titles, as drawn.</summary>
+    public static string[] Cards() =>
+        Object.FindObjectsByType<CardView>(FindObjectsSortMode.None).Select(c => c.Spec.Title).ToArray();
+}
