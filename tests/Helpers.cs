@@ -21,6 +21,10 @@ internal static class Hands
 
     public static void Click(Button button) => button.OnPointerClick(new PointerEventData(EventSystem.current));
 
+    /// <summary>Every text on screen.</summary>
+    public static string[] Texts() =>
+        Object.FindObjectsByType<TMPro.TMP_Text>(FindObjectsSortMode.None).Select(t => t.text).ToArray();
+
     /// <summary>The open choice screen's card titles, as drawn.</summary>
     public static string[] Cards() =>
         Object.FindObjectsByType<CardView>(FindObjectsSortMode.None).Select(c => c.Spec.Title).ToArray();
