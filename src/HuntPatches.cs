@@ -124,7 +124,7 @@ internal static class HuntPatches
         }
         sprint = Vector3.Distance(him.Center, target.Center) > ModConfig.BmScoutmasterSprintDistance.Value * M;
         sprinting = sprint;
-        Stuck(__instance, target, seen);
+        Stuck(__instance, target, ScoutmasterHunt.InView(target, him));
         return true;
     }
 
