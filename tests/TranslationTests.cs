@@ -1,0 +1,37 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace PeakRoguelike.Tests;
+
+[Collection("Game")]
+public class TranslationTests
+{
+    private readonly GameFixture game;
+    public TranslationTests(GameFixture game) { this.game = game; }
+
+    [Fact]
+    public void TheGamesLanguageTranslatesLinesMarkupAndPatternsAndLeavesEnglishAlone()
+    {
+        Assert.Equal("Leave it", Loc.T("Leave it"));
+        LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.French;
+        try
+        {
+            Assert.Equal("Laisser", Loc.T("Leave it"));
+            Assert.Equal("<b>Laisser</b>", Loc.T("<b>Leave it</b>"));
+            Assert.Equal("Poches 3 → 5", Loc.T("Pockets 3 → 5"));
+
+            // The crate screen's button, as drawn.
+            var me = game.NewRun();
+            var crate = Luggage.ALL_LUGGAGE.First(l => l.displayName == "Luggage");
+            me.WarpPlayerRPC(crate.transform.position + Vector3.back, false);
+            crate.Interact_CastFinished(me);
+            Engine.Frame();
+            Assert.Contains("PRENDRE", Hands.Texts());
+            GameFixture.Tap(Key.Backspace);
+            Engine.Run(0.6f);
+        }
+        finally { LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English; }
+    }
+}
