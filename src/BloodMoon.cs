@@ -277,7 +277,7 @@ namespace PeakRoguelike
 
             if (!InRun)
             {
-                if (Active) SetRoom(null);
+                if (PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey(RoomKey)) SetRoom(null);
                 wasNight = false;       // a new run always opens on day
                 nightfallPending = false;
                 skipNextNight = false;

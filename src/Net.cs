@@ -379,7 +379,7 @@ namespace PeakRoguelike
                     case SharedRelicEvent:
                         {
                             var d = (object[])e.CustomData;
-                            BloodMoon.ShareRelic((RelicGem)(int)d[0], (int)d[1]);
+                            Relics.ReceiveSharedOffer((RelicGem)(int)d[0], (int)d[1]);
                             break;
                         }
 

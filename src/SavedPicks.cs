@@ -103,7 +103,7 @@ namespace PeakRoguelike
         /// </summary>
         private float flatSince = -1f;
 
-        public static bool Ready => false;
+        public static bool Ready => instance != null && instance.ready != null;
         private static ushort declinedItem;
         private static float declinedAt = -99f;
         internal static void Install()

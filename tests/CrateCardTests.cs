@@ -22,13 +22,6 @@ public class CrateCardTests
         return crate;
     }
 
-    private static void Take(Key card)
-    {
-        GameFixture.Tap(card);
-        GameFixture.Tap(Key.Enter);
-        Engine.Run(0.6f);
-    }
-
     [Fact]
     public void OpeningACrateDealsCardsAndClaimingOneGivesTheItemAndOpensTheCrate()
     {
@@ -36,7 +29,7 @@ public class CrateCardTests
         var crate = Open(me);
         Assert.True(ChoiceScreen.IsOpen);
         Assert.Equal(3, Hands.Cards().Length);
-        Take(Key.Digit1);
+        Hands.Take(Key.Digit1);
         Assert.False(ChoiceScreen.IsOpen);
         Assert.Single(me.player.itemSlots, s => !s.IsEmpty());
         Assert.Equal(Luggage.LuggageState.Opened, crate.state);
@@ -50,7 +43,7 @@ public class CrateCardTests
         Game.AddScout("Ana");
         var crate = Open(me);
         var perk = crate.GetComponent<PerkLuggage>();
-        Take(Key.Digit1);
+        Hands.Take(Key.Digit1);
         // Shared: the card is dealt again for Ana, and our pick is spent.
         Assert.Equal(3, perk.CardsBesides(-1).Count);
         Assert.False(perk.CanPick);
@@ -63,14 +56,14 @@ public class CrateCardTests
         {
             crate = Open(me);
             perk = crate.GetComponent<PerkLuggage>();
-            Take(Key.Digit1);
+            Hands.Take(Key.Digit1);
             Assert.Equal(2, perk.CardsBesides(-1).Count);
             Assert.True(perk.CanPick);
             Assert.Equal(Luggage.LuggageState.CLOSED, crate.state);
             crate.Interact_CastFinished(me);
             Engine.Frame();
             Assert.Equal(2, Hands.Cards().Length);
-            Take(Key.Digit1);
+            Hands.Take(Key.Digit1);
         }
         finally { ModConfig.CratesFirstCome.Value = false; }
     }

@@ -19,6 +19,14 @@ internal static class Hands
         return me.data.currentItem;
     }
 
+    /// <summary>Picks a card on the open choice screen and confirms it.</summary>
+    public static void Take(UnityEngine.InputSystem.Key card)
+    {
+        GameFixture.Tap(card);
+        GameFixture.Tap(UnityEngine.InputSystem.Key.Enter);
+        Engine.Run(0.6f);
+    }
+
     public static void Click(Button button) => button.OnPointerClick(new PointerEventData(EventSystem.current));
 
     /// <summary>Every text on screen.</summary>
