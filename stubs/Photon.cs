@@ -348,6 +348,15 @@ namespace Photon.Pun
             Announce(t => (t as IMatchmakingCallbacks)?.OnLeftRoom());
         }
 
+        /// <summary>Stand-in's own call: the connection drops and comes back; the local player rejoins the same room under the same actor, and the room keeps its properties.</summary>
+        public static void ReconnectAndRejoin()
+        {
+            var room = CurrentRoom;
+            LeaveRoom();
+            CurrentRoom = room;
+            Announce(t => (t as IMatchmakingCallbacks)?.OnJoinedRoom());
+        }
+
         public static void AddCallbackTarget(object target) { if (!targets.Contains(target)) targets.Add(target); }
         public static void RemoveCallbackTarget(object target) => targets.Remove(target);
 

@@ -31,4 +31,23 @@ public class SupplyDropTests
         GameFixture.Tap(UnityEngine.InputSystem.Key.Backspace);
         Engine.Run(0.6f);
     }
+
+    [Fact]
+    public void TheTimedDropComesAfterItsIntervalOutOnTheMountainButNotOnTheShore()
+    {
+        var me = game.NewRun();
+        ModConfig.DropSolo.Value = "20";
+        try
+        {
+            me.WarpPlayerRPC(new Vector3(0f, 0f, 100f), false);
+            Engine.Run(22f);
+            Assert.Empty(Object.FindObjectsByType<SkyDrop>(FindObjectsSortMode.None));
+
+            Game.Reach(Segment.Tropics);
+            me.WarpPlayerRPC(new Vector3(0f, 0f, Game.SectionLength + 100f), false);
+            Engine.Run(22f);
+            Assert.Single(Object.FindObjectsByType<SkyDrop>(FindObjectsSortMode.None));
+        }
+        finally { ModConfig.DropSolo.Value = (string)ModConfig.DropSolo.DefaultValue; }
+    }
 }

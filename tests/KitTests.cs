@@ -1,0 +1,32 @@
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+namespace PeakRoguelike.Tests;
+
+[Collection("Game")]
+public class KitTests
+{
+    private readonly GameFixture game;
+    public KitTests(GameFixture game) { this.game = game; }
+
+    [Fact]
+    public void AScoutWhoRejoinsTheRunGetsTheirRelicsLevelsAndBadgesBackFromTheLobby()
+    {
+        game.NewRun();
+        RunState.SetRelic(RelicGem.Tenacity, RelicTrigger.Healing);
+        RunState.SetLevel(TreeId.Rope, 2, 0);
+        Badges.Take(BadgeId.BundledUp, "");
+        Engine.Run(1.5f);
+
+        // The game restarted: nothing of the run is left on this machine.
+        RunState.Reset(false);
+        Assert.Empty(RunState.Relics);
+        PhotonNetwork.ReconnectAndRejoin();
+        Engine.Frame();
+        Assert.True(Kit.Returning);
+        Assert.Equal(RelicTrigger.Healing, RunState.Relics[RelicGem.Tenacity]);
+        Assert.Equal(2, RunState.Level(TreeId.Rope));
+        Assert.True(Badges.Has(BadgeId.BundledUp));
+    }
+}
