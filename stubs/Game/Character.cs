@@ -228,7 +228,8 @@ public class Character : MonoBehaviourPun
         data.fullyConscious = false;
         data.sinceDied = 0f;
         refs.items.DropAllItems(true);
-        
+        // The whole squad is dead: the run ends on the results screen.
+        if (AllCharacters.Where(c => !c.isBot).All(c => c.data.dead)) EndScreen.Show();
     }
 
     [PunRPC]

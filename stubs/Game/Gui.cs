@@ -130,7 +130,7 @@ public class GUIManager : MonoBehaviour
         return box;
     }
 
-    private static RectTransform Rect(Transform parent, string name)
+    internal static RectTransform Rect(Transform parent, string name)
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);
@@ -242,6 +242,21 @@ public class EndScreen : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
+
+    /// <summary>The run is over: the results screen with its timeline, end time and NEXT.</summary>
+    public static EndScreen Show()
+    {
+        var root = new GameObject("EndScreen", typeof(RectTransform));
+        root.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+        var screen = root.AddComponent<EndScreen>();
+        screen.timelinePanel = GUIManager.Rect(root.transform, "Timeline");
+        screen.endTime = GUIManager.Rect(root.transform, "EndTime").gameObject.AddComponent<TextMeshProUGUI>();
+        screen.buttons = GUIManager.Rect(root.transform, "Buttons").gameObject;
+        var next = GUIManager.Rect(screen.buttons.transform, "Next");
+        screen.nextButton = next.gameObject.AddComponent<Button>();
+        GUIManager.Rect(next, "Label").gameObject.AddComponent<TextMeshProUGUI>().text = "NEXT";
+        return screen;
+    }
 }
 
 public class VersionString : MonoBehaviour { }
