@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's player loop (UnityEngine): the host calls Engine.Frame() to run
-// one frame - Start, FixedUpdate, Update, coroutines, Invoke timers, LateUpdate, then the objects
+// one frame - Start, FixedUpdate, Update, coroutines, Invoke timers, LateUpdate, OnGUI, then the objects
 // destroyed this frame go. Also Time, Debug, Resources, Application and Screen.
 using System;
 using System.Collections;
@@ -206,6 +206,15 @@ namespace UnityEngine
                     if (!co.done && co.lastFrame != Time.frameCount && Ready(co)) Step(co);
             }
             foreach (var mb in behaviours) if (mb.started && Live(mb)) Call(mb, "LateUpdate");
+            // Immediate-mode GUI: Enter or Escape pressed this frame comes as a key event, then a repaint.
+            var kb = InputSystem.Keyboard.current;
+            foreach (var e in new[] { (InputSystem.Key.Enter, KeyCode.Return), (InputSystem.Key.Escape, KeyCode.Escape) }
+                .Where(k => kb != null && kb[k.Item1].wasPressedThisFrame)
+                .Select(k => new Event { type = EventType.KeyDown, keyCode = k.Item2 }).Append(new Event { type = EventType.Repaint }))
+            {
+                Event.current = e;
+                foreach (var mb in behaviours) if (mb.started && Live(mb)) Call(mb, "OnGUI");
+            }
             foreach (var obj in destroyQueue.ToList()) { destroyQueue.Remove(obj); DestroyNow(obj); }
         }
 
