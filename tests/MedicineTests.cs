@@ -1,0 +1,27 @@
+using UnityEngine;
+using Xunit;
+using Status = CharacterAfflictions.STATUSTYPE;
+
+namespace PeakRoguelike.Tests;
+
+[Collection("Game")]
+public class MedicineTests
+{
+    private readonly GameFixture game;
+    public MedicineTests(GameFixture game) { this.game = game; }
+
+    [Fact]
+    public void AnAntidoteSipSpendsItsBudgetOnTheWorstAilmentFirstAndLeavesInjuryAtLevelOne()
+    {
+        var me = game.NewRun();
+        var aff = me.refs.afflictions;
+        aff.AddStatus(Status.Cold, 0.08f);
+        aff.AddStatus(Status.Poison, 0.05f);
+        aff.AddStatus(Status.Injury, 0.2f);
+        Hands.Hold(me, "Antidote").FinishCastPrimary();
+        Engine.Run(0.1f);
+        Assert.Equal(0f, aff.GetCurrentStatus(Status.Cold), 3);
+        Assert.Equal(0.03f, aff.GetCurrentStatus(Status.Poison), 3);
+        Assert.Equal(0.2f, aff.GetCurrentStatus(Status.Injury), 3);
+    }
+}
