@@ -13,6 +13,8 @@ public class SunTests
     public void TheShoreStatuesGemBurnsAsTheSunAndItsYellowDrainEndsOnceTheSquadHoldsIt()
     {
         var me = game.NewRun();
+        me.WarpPlayerRPC(new Vector3(0f, 0f, 100f), false);
+        Engine.Frame();
         float Used()
         {
             me.data.currentStamina = 1f;
@@ -26,5 +28,24 @@ public class SunTests
         Engine.Run(1f);
         Assert.Null(Suns.Current);
         Assert.Equal(0.1f, Used(), 4);
+    }
+
+    [Fact]
+    public void UnderTheYellowSunAnItemsInfiniteStaminaLastsItsShareExceptOnSafeGround()
+    {
+        var me = game.NewRun();
+        var aff = me.refs.afflictions;
+        float Rush(Vector3 at)
+        {
+            me.WarpPlayerRPC(at, false);
+            Engine.Frame();
+            Hands.Hold(me, "Lollipop").FinishCastPrimary();
+            aff.HasAfflictionType(Peak.Afflictions.Affliction.AfflictionType.InfiniteStamina, out var a);
+            aff.afflictionList.Clear();
+            return a.totalTime;
+        }
+        Assert.Equal(15f * ModConfig.SunYellowRushCap.Value, Rush(new Vector3(0f, 0f, 100f)), 3);
+        // The crash site is safe ground: the sun has no say there.
+        Assert.Equal(15f, Rush(MapHandler.Instance.segments[0].reconnectSpawnPos.position), 3);
     }
 }
