@@ -1,0 +1,28 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace PeakRoguelike.Tests;
+
+[Collection("Game")]
+public class AmbianceTests
+{
+    [Fact]
+    public void TheTitleScreensSkyGoesBloodRedAndItsFilterFadesInWhenSet()
+    {
+        SceneManager.LoadScene("Title");
+        Engine.Frame();
+        Assert.Equal(Ambiance.SkyTop, Shader.GetGlobalColor("SkyTopColor"));
+
+        ModConfig.MenuFilter.Value = 0.3f;
+        try
+        {
+            Engine.Run(2f);
+            var tint = Object.FindObjectsByType<UnityEngine.UI.Image>(FindObjectsSortMode.None).Single(i => i.name == "Tint");
+            Assert.True(tint.enabled);
+            Assert.Equal(0.3f, tint.color.a, 3);
+        }
+        finally { ModConfig.MenuFilter.Value = 0f; }
+    }
+}
