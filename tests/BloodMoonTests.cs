@@ -1,0 +1,41 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace PeakRoguelike.Tests;
+
+[Collection("Game")]
+public class BloodMoonTests
+{
+    private readonly GameFixture game;
+    public BloodMoonTests(GameFixture game) { this.game = game; }
+
+    [Fact]
+    public void ZombiesRiseAheadOfTheRelicHolderAndOneThatReachesSafeGroundCrumblesAndRisesBesideThem()
+    {
+        var me = game.NewRun();
+        RunState.SetRelic(RelicGem.Ambition, RelicTrigger.Food);
+        me.WarpPlayerRPC(new Vector3(0f, 0f, 100f), false);
+        BloodMoon.DevFirst = BloodMoon.Hazard.Zombies;
+        BloodMoon.DevStart(1);
+        try
+        {
+            Engine.Run(1f);
+            var zombies = Object.FindObjectsByType<MushroomZombie>(FindObjectsSortMode.None);
+            Assert.NotEmpty(zombies);
+            Assert.All(zombies, z => Assert.True(z.transform.position.z > me.Center.z));
+
+            int mark = game.Mark;
+            zombies[0].character.WarpPlayerRPC(new Vector3(0f, 0f, Game.SectionLength - 10f), false);
+            Engine.Run(1.5f);
+            Assert.Contains(game.Since(mark), l => l == "Blood moon zombie crumbled on safe ground.");
+            Assert.Contains(game.Since(mark), l => l.Contains("1 rose beside them"));
+        }
+        finally
+        {
+            BloodMoon.DevStart(0);
+            BloodMoon.DevFirst = null;
+            Engine.Run(3f);
+        }
+    }
+}
