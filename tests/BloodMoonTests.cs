@@ -38,4 +38,21 @@ public class BloodMoonTests
             Engine.Run(3f);
         }
     }
+
+    [Fact]
+    public void UsingTheCursedSkullRaisesABloodEclipseByDay()
+    {
+        var me = game.NewRun();
+        me.WarpPlayerRPC(new Vector3(0f, 0f, 100f), false);
+        int mark = game.Mark;
+        Hands.Hold(me, "CursedSkull").FinishCastPrimary();
+        Engine.Run(1f);
+        try
+        {
+            Assert.True(BloodMoon.Active);
+            Assert.Contains(game.Since(mark), l => l == "Scout performed a dark rite - blood eclipse at tier 1.");
+            Assert.True(RunState.UsedSkull);
+        }
+        finally { BloodMoon.DevStart(0); Engine.Run(3f); }
+    }
 }
