@@ -143,7 +143,8 @@ namespace Photon.Realtime
         /// <summary>Stand-in's own call: another scout joins the room.</summary>
         public Player AddPlayer(string nickName)
         {
-            var p = new Player(nickName, Players.Keys.DefaultIfEmpty(0).Max() + 1, false) { room = this };
+            // Photon never hands out an actor number twice in one room.
+            var p = new Player(nickName, ++lastActor, false) { room = this };
             Players[p.ActorNumber] = p;
             Pun.PhotonNetwork.Announce(t => (t as IInRoomCallbacks)?.OnPlayerEnteredRoom(p));
             return p;
@@ -168,7 +169,8 @@ namespace Photon.Realtime
             Pun.PhotonNetwork.Announce(t => (t as IInRoomCallbacks)?.OnMasterClientSwitched(p));
         }
 
-        internal void Join(Player p) { p.room = this; Players[p.ActorNumber] = p; }
+        private int lastActor;
+        internal void Join(Player p) { p.room = this; Players[p.ActorNumber] = p; lastActor = Math.Max(lastActor, p.ActorNumber); }
     }
 }
 

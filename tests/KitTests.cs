@@ -29,4 +29,21 @@ public class KitTests
         Assert.Equal(2, RunState.Level(TreeId.Rope));
         Assert.True(Badges.Has(BadgeId.BundledUp));
     }
+
+    [Fact]
+    public void ASavedRunContinuedLaterBringsTheScoutsKitBackFromTheCampfireSave()
+    {
+        var me = game.NewRun();
+        RunState.SetRelic(RelicGem.Initiative, RelicTrigger.Movement);
+        Object.FindFirstObjectByType<Campfire>().Interact_CastFinished(me);
+        Assert.Contains(game.Log, l => l.StartsWith("Campfire kits saved beside the game's save: 1 scout(s)"));
+
+        // Another run in between leaves nothing of it.
+        game.NewRun();
+        Assert.Empty(RunState.Relics);
+        Game.Continue();
+        Engine.Frame();
+        Assert.Equal(RelicTrigger.Movement, RunState.Relics[RelicGem.Initiative]);
+        Assert.Equal("the campfire save", Kit.From);
+    }
 }

@@ -38,7 +38,8 @@ public class SunTests
         float Rush(Vector3 at)
         {
             me.WarpPlayerRPC(at, false);
-            Engine.Frame();
+            // Safe ground is looked for every 3 seconds.
+            Engine.Run(3f);
             Hands.Hold(me, "Lollipop").FinishCastPrimary();
             aff.HasAfflictionType(Peak.Afflictions.Affliction.AfflictionType.InfiniteStamina, out var a);
             aff.afflictionList.Clear();

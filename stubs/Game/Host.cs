@@ -56,6 +56,15 @@ public static class Game
         return c;
     }
 
+    /// <summary>The game continues its saved run: the level loads under the saved run's id, the game restores the map and players from its save, and the local scout spawns.</summary>
+    public static Character Continue()
+    {
+        SceneManager.LoadScene("Level_0");
+        RunManager.Instance.RunId = Guid.Parse(Quicksave.SavedRunId);
+        Quicksave.PopulateMapAndPlayerStates();
+        return SpawnLocal();
+    }
+
     /// <summary>The squad reaches a section of the map: it becomes the current one and the local scout stands at its start.</summary>
     public static void Reach(Segment segment)
     {

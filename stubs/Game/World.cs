@@ -139,6 +139,8 @@ public class Campfire : MonoBehaviourPun
     {
         if (state != FireState.Off) return;
         state = FireState.Lit;
+        // A lit campfire saves the run.
+        Quicksave.SaveNow();
         var map = MapHandler.Instance;
         if (map != null)
             for (int i = 0; i < map.segments.Length; i++)
