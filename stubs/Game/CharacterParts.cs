@@ -134,6 +134,7 @@ public class CharacterRopeHandling : MonoBehaviour
     [PunRPC]
     public void StopRopeClimbingRpc(bool fall)
     {
+        character.data.heldRope?.charactersClimbing.Remove(character);
         character.data.isRopeClimbing = false;
         character.data.heldRope = null;
     }

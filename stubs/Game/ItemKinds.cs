@@ -101,6 +101,14 @@ public class RopeSpool : ItemComponent
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update() { }
+
+    /// <summary>Stand-in's own call: the holder lays the rope out where they stand; the spool makes its rope, then its tier anchors it.</summary>
+    public Rope Lay()
+    {
+        rope = PhotonNetwork.Instantiate(ropePrefab.name, transform.position, Quaternion.identity)?.GetComponent<Rope>();
+        GetComponent<RopeTier>()?.SpawnRope();
+        return rope;
+    }
 }
 
 public class RopeShooter : ItemComponent
@@ -113,14 +121,12 @@ public class RopeTier : ItemComponent
 {
     public float castTime = 1f;
 
-    /// <summary>Places a rope from the spool where the holder stands.</summary>
+    /// <summary>Anchors the rope the spool is laying out.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnRope()
     {
-        var spool = GetComponent<RopeSpool>();
-        if (spool == null || spool.ropePrefab == null) return;
-        var go = PhotonNetwork.Instantiate(spool.ropePrefab.name, transform.position, Quaternion.identity);
-        if (go != null) spool.rope = go.GetComponent<Rope>();
+        var rope = GetComponent<RopeSpool>()?.rope;
+        if (rope != null) rope.attachmenState = Rope.ATTACHMENT.anchored;
     }
 }
 
@@ -128,12 +134,20 @@ public class Rope : MonoBehaviourPun
 {
     public enum ATTACHMENT { unattached, inSpool, anchored }
     public const float MaxSegments = 40f;
-    public ATTACHMENT attachmenState = ATTACHMENT.anchored;
+    public ATTACHMENT attachmenState = ATTACHMENT.inSpool;
     public float spacing = 0.75f;
     public List<Character> charactersClimbing = new List<Character>();
     public RopeBoneVisualizer ropeBoneVisualizer;
     public float Segments = 10f;
     public List<Transform> GetRopeSegments() => GetComponentsInChildren<Transform>().Where(t => t != transform).ToList();
+
+    /// <summary>Stand-in's own call: a scout takes hold of the rope and climbs it.</summary>
+    public void Climb(Character c)
+    {
+        c.data.isRopeClimbing = true;
+        c.data.heldRope = this;
+        charactersClimbing.Add(c);
+    }
 }
 
 public class RopeBoneVisualizer : MonoBehaviour { public Transform StartTransform; }
