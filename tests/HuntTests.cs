@@ -50,7 +50,8 @@ public class HuntTests
             Assert.True(grabbed > 0f);
             Assert.True(grabbed - start >= ModConfig.BmScoutmasterGrabGrace.Value);
             int mark = game.Mark;
-            Engine.Run(1.5f);
+            // He holds his prey a second; the hunt looks in on him twice a second.
+            Engine.Run(2f);
             Assert.Null(sm.character.data.grabbedPlayer);
             Assert.True(me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) > 0f);
             Assert.Contains(game.Since(mark), l => l.Contains("was thrown"));

@@ -19,7 +19,8 @@ public class ModlessTests
         Game.AddScout("Ana");
         var bo = room.GetPlayer(Game.AddScout("Bo").photonView.OwnerActorNr);
         bo.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { ["prl.build"] = "1.1.5" });
-        Engine.Run(17f);
+        // A scout is looked at every 2 seconds, and warned about after 15.
+        Engine.Run(20f);
         Assert.True(ModlessPopup.IsOpen);
         var body = Hands.Texts().Single(t => t.Contains("isn't running Rogue Climb"));
         Assert.Contains("Ana", body);
