@@ -277,6 +277,7 @@ namespace PeakRoguelike
 
             if (!InRun)
             {
+                // The key, not Active: ReadRoom has already cleared Active outside a run.
                 if (PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey(RoomKey)) SetRoom(null);
                 wasNight = false;       // a new run always opens on day
                 nightfallPending = false;

@@ -13,14 +13,7 @@ public class BlessingTests
     private readonly GameFixture game;
     public BlessingTests(GameFixture game) { this.game = game; }
 
-    private static Luggage Crate(Character me, string name)
-    {
-        var crate = Luggage.ALL_LUGGAGE.First(l => l.displayName == name);
-        me.WarpPlayerRPC(crate.transform.position + Vector3.back, false);
-        crate.Interact_CastFinished(me);
-        Engine.Frame();
-        return crate;
-    }
+    private static Luggage Crate(Character me, string name) => Hands.Open(me, Luggage.ALL_LUGGAGE.First(l => l.displayName == name));
 
     [Fact]
     public void TheReviveStatueWithNobodyDownBlessesWithAPickOfThreeBadges()

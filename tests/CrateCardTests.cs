@@ -13,14 +13,8 @@ public class CrateCardTests
     public CrateCardTests(GameFixture game) { this.game = game; }
 
     /// <summary>The local scout walks up to the Shore's plain crate and opens it.</summary>
-    private static Luggage Open(Character me)
-    {
-        var crate = Luggage.ALL_LUGGAGE.First(l => l.displayName == "Luggage" && l.transform.position.z < Game.SectionLength);
-        me.WarpPlayerRPC(crate.transform.position + Vector3.back, false);
-        crate.Interact_CastFinished(me);
-        Engine.Frame();
-        return crate;
-    }
+    private static Luggage Open(Character me) =>
+        Hands.Open(me, Luggage.ALL_LUGGAGE.First(l => l.displayName == "Luggage" && l.transform.position.z < Game.SectionLength));
 
     [Fact]
     public void OpeningACrateDealsCardsAndClaimingOneGivesTheItemAndOpensTheCrate()

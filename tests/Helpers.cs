@@ -19,6 +19,15 @@ internal static class Hands
         return me.data.currentItem;
     }
 
+    /// <summary>The scout walks up to a crate and opens it.</summary>
+    public static Luggage Open(Character me, Luggage crate)
+    {
+        me.WarpPlayerRPC(crate.transform.position + Vector3.back, false);
+        crate.Interact_CastFinished(me);
+        Engine.Frame();
+        return crate;
+    }
+
     /// <summary>Picks a card on the open choice screen and confirms it.</summary>
     public static void Take(UnityEngine.InputSystem.Key card)
     {

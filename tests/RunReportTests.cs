@@ -16,9 +16,7 @@ public class RunReportTests
     public void TheEndScreensRunReportButtonShowsTheScoutsPageWithTheRunsCounts()
     {
         var me = game.NewRun();
-        var crate = Luggage.ALL_LUGGAGE.First(l => l.displayName == "Luggage");
-        crate.Interact_CastFinished(me);
-        Engine.Frame();
+        Hands.Open(me, Luggage.ALL_LUGGAGE.First(l => l.displayName == "Luggage"));
         Hands.Take(Key.Digit1);
         RunState.SetLevel(TreeId.Glider, 2, 0);
 

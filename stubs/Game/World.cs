@@ -1,6 +1,6 @@
 // Stand-in for the game's world (global namespace): the map and its segments and biomes, day and
-// night, campfires that light, crates (luggage) that open and spawn from their loot pool, the revive
-// statue, amulet statues, fog, and the game's small helpers and services.
+// night, campfires that light (a lit one saves the run), crates (luggage) that open and spawn from
+// their loot pool, the revive statue, amulet statues, fog, and the game's small helpers and services.
 using System;
 using System.Collections;
 using System.Collections.Generic;
