@@ -115,7 +115,12 @@ internal static class LuggagePatches
         return picks;
     }
 
-    private static void Show(Luggage luggage, PerkLuggage perk, Vector3 origin, List<Item> items, bool again)
+    /// <summary>
+    /// A follow-up pick on a shared crate passes <paramref name="taken"/>: the crate already counts
+    /// this scout's pick and shows as opened to them, and its draft still holds the re-rolled card in
+    /// the taken slot (-1 when none was), which the follow-up's cards leave out.
+    /// </summary>
+    private static void Show(Luggage luggage, PerkLuggage perk, Vector3 origin, List<Item> items, bool again, int? taken = null)
     {
         var trades = items.Select(Offers.ForCrateTrade).ToList();
         var cards = items.Select((it, i) => trades[i] != null ? CrateCards.ForCrateTrade(trades[i]) : CrateCards.ForItem(it)).ToList();
@@ -130,7 +135,7 @@ internal static class LuggagePatches
             Cards = cards,
             Extra = reroll ? "REROLL" : "",
             OnExtra = reroll ? () => Reroll(luggage, perk, origin, items.Count, again) : null,
-            StillValid = () => luggage != null && luggage.state == Luggage.LuggageState.CLOSED && StillHere(origin),
+            StillValid = () => luggage != null && (luggage.state == Luggage.LuggageState.CLOSED || taken != null) && StillHere(origin),
             OnConfirm = i =>
             {
                 if (i >= items.Count)
@@ -140,7 +145,7 @@ internal static class LuggagePatches
                     Claimed(luggage, perk, origin, -1, recipe.Result != null ? Items.Find(recipe.Result) : null, again);
                     return;
                 }
-                Claim(luggage, perk, origin, items[i], trades[i], i, again);
+                Claim(luggage, perk, origin, items[i], trades[i], taken >= 0 && i >= taken ? i + 1 : i, again);
             },
             OnBack = perk.ReleaseLock,
             OnCancelled = perk.ReleaseLock,
@@ -215,7 +220,7 @@ internal static class LuggagePatches
         if ((again || generous) && left.Count > 0)
         {
             Hud.Toast(generous ? "Generosity: take another card" : "Empty-handed: take another card", Trees.Gold);
-            Show(luggage, perk, origin, left, false);
+            Show(luggage, perk, origin, left, false, PerkLuggage.FirstCome ? null : reroll > 0 ? slot : -1);
             return;
         }
         perk.ReleaseLock();

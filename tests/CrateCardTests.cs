@@ -63,6 +63,40 @@ public class CrateCardTests
     }
 
     [Fact]
+    public void OnASharedCrateEmptyHandsAndGenerosityEachGiveASecondCardThatStaysOpenAndGivesItsItem()
+    {
+        var me = game.NewRun();
+        Hands.Hold(me, "Flare").GetComponent<Flare>().LightFlare();
+        me.refs.items.DropItemFromSlotRPC(0, me.Center + Vector3.forward);
+        Engine.Run(13f);
+        Random.InitState(1);   // a draw whose first two cards are plain items
+        var drop = Hands.Open(me, Object.FindObjectsByType<SkyDrop>(FindObjectsSortMode.None).Single().GetComponent<Luggage>());
+        var dealt = drop.GetComponent<PerkLuggage>().CardsBesides(-1).ToList();
+        Hands.Take(Key.Digit1);
+        Assert.True(ChoiceScreen.IsOpen);
+        Assert.Equal(dealt.Count - 1, Hands.Cards().Length);
+        Hands.Take(Key.Digit1);
+        Assert.False(ChoiceScreen.IsOpen);
+        // The second card is the one shown beside the first, not the card dealt again in its place.
+        Assert.Equal(dealt.Take(2).Order(), me.player.itemSlots.Where(s => !s.IsEmpty()).Select(s => s.prefab.itemID).Order());
+
+        // Generosity bound to food: a food card earns a second card from the Shore's plain crate.
+        me = game.NewRun();
+        me.player.AddItem(Hands.Prefab("AmuletGenerosity").itemID, null, out _);
+        Engine.Run(2f);
+        Hands.Take(Key.Digit1);
+        Assert.Equal(RelicTrigger.Food, RunState.Relics[RelicGem.Generosity]);
+        Random.InitState(3);   // a draw with a food card in it
+        var crate = Open(me);
+        int food = crate.GetComponent<PerkLuggage>().CardsBesides(-1).ToList().FindIndex(id => Items.TryGet(id, out var i) && Relics.IsFood(i));
+        Hands.Take(Key.Digit1 + food);
+        Assert.True(ChoiceScreen.IsOpen);
+        Hands.Take(Key.Digit1);
+        Assert.Equal(2, me.player.itemSlots.Count(s => !s.IsEmpty()));
+        Assert.True(me.data.petrifyAmount > 0f);
+    }
+
+    [Fact]
     public void ACrateAnotherScoutIsChoosingFromStaysShutUntilTheyLeave()
     {
         var me = game.NewRun();
