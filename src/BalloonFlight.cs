@@ -23,7 +23,7 @@ namespace PeakRoguelike
         private static float hopUntil;
         private const float Accel = 30f;
 
-        private static bool Active(Character c) => until > 0f && c.IsLocal;
+        private static bool Active(Character c) => until > 0f && c == Character.localCharacter;
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(Action_Balloon), "RunAction")]

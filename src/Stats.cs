@@ -262,9 +262,9 @@ internal static class Stats
             return (1f, Third(Evolved(lv, br, 0)), Drag(Evolved(lv, br, 0)));
         switch (Trees.Classify(item))
         {
-            case TreeId.Ingredient:
-            // Ingredients and berries scale by the raw level, not the evolved step.
-            case TreeId.Berry: return (Third(lv), 1f, 1f);
+            case TreeId.Bandage:
+            // Bandages and sports drinks scale by the raw level, not the evolved step.
+            case TreeId.SportsDrink: return (Third(lv), 1f, 1f);
             case TreeId.Food: return (FoodShare(item, lv), 1f, 1f);
         }
         return (1f, 1f, 1f);

@@ -26,4 +26,37 @@ public class ItemLevelTests
         Assert.Equal("Glider · Lv 3", glider.GetItemName());
         Assert.Equal(vanilla, glider.GetComponent<Glider>().stamUse);
     }
+
+    [Fact]
+    public void BandagesAndSportsDrinksGiveMoreAtAHigherLevel()
+    {
+        var me = game.NewRun();
+        var aff = me.refs.afflictions;
+        float Gain(TreeId tree, string prefab, int level, System.Func<float> read)
+        {
+            RunState.SetLevel(tree, level, 0);
+            aff.ClearAllStatus();
+            aff.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.4f);
+            me.data.extraStamina = 0f;
+            float before = read();
+            var item = Hands.Hold(me, prefab);
+            Engine.Run(0.3f);
+            item.FinishCastPrimary();
+            Engine.Run(0.1f);
+            return read() - before;
+        }
+        float Healed() => -aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
+        Assert.True(Gain(TreeId.Bandage, "Bandage", 1, Healed) < Gain(TreeId.Bandage, "Bandage", 3, Healed));
+        Assert.True(Gain(TreeId.SportsDrink, "SportsDrink", 1, () => me.data.extraStamina) < Gain(TreeId.SportsDrink, "SportsDrink", 3, () => me.data.extraStamina));
+    }
+
+    [Fact]
+    public void ATiedBalloonLiftsTheScoutAsItsCardPromises()
+    {
+        var me = game.NewRun();
+        RunState.SetLevel(TreeId.Balloons, 2, 0);
+        Hands.Hold(me, "Balloon").FinishCastPrimary();
+        Engine.Run(1.5f);
+        Assert.True(me.Center.y > 1.5f);
+    }
 }
