@@ -18,17 +18,17 @@ public class TranslationTests
         LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.French;
         try
         {
-            Assert.Equal("Laisser", Loc.T("Leave it"));
             Assert.Equal("<b>Laisser</b>", Loc.T("<b>Leave it</b>"));
             Assert.Equal("Poches 3 → 5", Loc.T("Pockets 3 → 5"));
 
-            // The crate screen's button, as drawn.
+            // The crate screen's button and key hint, as drawn.
             var me = game.NewRun();
             var crate = Luggage.ALL_LUGGAGE.First(l => l.displayName == "Luggage");
             me.WarpPlayerRPC(crate.transform.position + Vector3.back, false);
             crate.Interact_CastFinished(me);
             Engine.Frame();
             Assert.Contains("PRENDRE", Hands.Texts());
+            Assert.Contains("<color=#FBEBC4>1-3</color>  Choisir        <color=#FBEBC4>ENTRÉE</color>  Prendre        <color=#FBEBC4>ÉCHAP</color>  Laisser", Hands.Texts());
             GameFixture.Tap(Key.Backspace);
             Engine.Run(0.6f);
         }
