@@ -31,4 +31,19 @@ public class FusionTests
         Engine.Run(1f);
         Assert.False(Fusion.Ready);
     }
+
+    [Fact]
+    public void AJetpackFliesWhileTheMouseIsHeldAndBurnsItsTankAtTheFusedRate()
+    {
+        var me = game.NewRun();
+        var jetpack = Hands.Hold(me, "Jetpack");
+        Engine.Frame();
+        var fuel = jetpack.GetData<FloatItemData>(DataEntryKey.Fuel);
+        Assert.Equal(jetpack.GetComponent<JetpackItem>().startingFuel, fuel.Value);
+        Mouse.current.leftButton.Press();
+        Engine.Run(1f);
+        Mouse.current.leftButton.Release();
+        Assert.True(me.Center.y > 1f);
+        Assert.Equal(jetpack.GetComponent<JetpackItem>().startingFuel - CraftPatches.VanillaJetpackDecay / ModConfig.JetpackFuel.Value, fuel.Value, 0.5);
+    }
 }

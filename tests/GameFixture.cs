@@ -41,6 +41,8 @@ public sealed class GameFixture : ILogListener
     /// <summary>A new run: back to the airport, then a level with the local scout in it.</summary>
     public Character NewRun()
     {
+        // Every run draws the same dice, whichever tests ran before it.
+        UnityEngine.Random.InitState(1);
         foreach (var p in PhotonNetwork.PlayerListOthers) PhotonNetwork.CurrentRoom.RemovePlayer(p);
         Keyboard.ReleaseAll();
         SceneManager.LoadScene("Airport");

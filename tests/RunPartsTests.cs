@@ -135,6 +135,7 @@ public class RunPartsTests
     [Fact]
     public void ItemDumpLogsTheDatabaseOnce()
     {
+        game.NewRun();
         var dump = game.Log.Where(l => l.StartsWith("Item database:")).ToList();
         Assert.Single(dump);
         Assert.Contains("RopeSpool #1 (Rope)", dump[0]);

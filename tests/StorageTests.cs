@@ -29,4 +29,25 @@ public class StorageTests
         Assert.Equal(3, me.player.itemSlots.Length);
         Assert.Contains(Object.FindObjectsByType<Backpack>(FindObjectsSortMode.None), b => b.itemState == ItemState.Ground);
     }
+
+    [Fact]
+    public void TheMouseWheelStepsThroughEveryPocketThenTheBackSlot()
+    {
+        var me = game.NewRun();
+        PhotonNetwork.InstantiateItemRoom("Backpack", me.Center + Vector3.forward, Quaternion.identity).GetComponent<Backpack>().Interact(me);
+        Engine.Frame();
+        GameFixture.Tap(UnityEngine.InputSystem.Key.Enter);
+        Engine.Run(1.5f);
+        me.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(0));
+        var seen = new System.Collections.Generic.List<byte>();
+        for (int i = 0; i < 6; i++)
+        {
+            UnityEngine.InputSystem.Mouse.current.scroll.Set(Vector2.down);
+            Engine.Frame();
+            UnityEngine.InputSystem.Mouse.current.scroll.Set(Vector2.zero);
+            Engine.Frame();
+            seen.Add(me.refs.items.lastSelectedSlot.Value);
+        }
+        Assert.Equal(new byte[] { 1, 2, 4, 5, 3, 0 }, seen);
+    }
 }

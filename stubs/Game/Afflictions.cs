@@ -176,6 +176,10 @@ namespace Peak.Afflictions
         public CharacterAfflictions.STATUSTYPE statusType;
         public float statusPerSecond;
         public override AfflictionType GetAfflictionType() => AfflictionType.AdjustStatusOverTime;
+        // Cooling the heat over time is sunscreen's work: the scout wears it meanwhile.
+        private bool Sunscreen => statusType == CharacterAfflictions.STATUSTYPE.Hot && statusPerSecond < 0f;
+        public override void OnApplied() { if (Sunscreen) character.data.wearingSunscreen = true; }
+        public override void OnRemoved() { if (Sunscreen) character.data.wearingSunscreen = false; }
         public override void UpdateEffect()
         {
             var a = character.refs.afflictions;

@@ -150,6 +150,8 @@ public class Character : MonoBehaviourPun
     }
 
     private void Awake() { if (!AllCharacters.Contains(this)) AllCharacters.Add(this); }
+    // The scout this game plays reads its player's keys and mouse each frame.
+    private void Update() { if (this == localCharacter) input.Sample(); }
     private void OnDestroy()
     {
         AllCharacters.Remove(this);
@@ -326,9 +328,26 @@ public class CharacterInput : MonoBehaviour
         usePrimaryWasPressed, usePrimaryIsPressed, useSecondaryWasPressed, interactWasPressed,
         selectSlotForwardWasPressed, selectSlotBackwardWasPressed, itemSwitchBlocked;
 
-    /// <summary>Reads the frame's input; the host sets the fields.</summary>
+    /// <summary>Reads the frame's keys and mouse: WASD walk, Shift sprints, Space jumps, E interacts, the left button uses, the right button uses the other way, the wheel switches items.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Sample(bool playerMovementActive = true) { }
+    public void Sample(bool playerMovementActive = true)
+    {
+        var kb = UnityEngine.InputSystem.Keyboard.current;
+        var mouse = UnityEngine.InputSystem.Mouse.current;
+        if (kb == null || mouse == null) return;
+        float Axis(UnityEngine.InputSystem.Key plus, UnityEngine.InputSystem.Key minus) => (kb[plus].isPressed ? 1f : 0f) - (kb[minus].isPressed ? 1f : 0f);
+        movementInput = playerMovementActive ? new Vector2(Axis(UnityEngine.InputSystem.Key.D, UnityEngine.InputSystem.Key.A), Axis(UnityEngine.InputSystem.Key.W, UnityEngine.InputSystem.Key.S)) : Vector2.zero;
+        sprintIsPressed = kb.leftShiftKey.isPressed;
+        jumpIsPressed = kb.spaceKey.isPressed;
+        jumpWasPressed = kb.spaceKey.wasPressedThisFrame;
+        interactWasPressed = kb.eKey.wasPressedThisFrame;
+        usePrimaryIsPressed = mouse.leftButton.isPressed;
+        usePrimaryWasPressed = mouse.leftButton.wasPressedThisFrame;
+        useSecondaryWasPressed = mouse.rightButton.wasPressedThisFrame;
+        float wheel = mouse.scroll.ReadValue().y;
+        selectSlotForwardWasPressed = wheel < 0f;
+        selectSlotBackwardWasPressed = wheel > 0f;
+    }
 }
 
 public class CharacterStats : MonoBehaviour

@@ -82,6 +82,9 @@ public class CharacterMovement : MonoBehaviour
     {
         if (character == null || character.data.dead) return;
         var ip = character.input;
+        // Holding use with a jetpack in hand flies it.
+        if (ip != null && ip.usePrimaryIsPressed && character.data.currentItem != null
+            && character.data.currentItem.GetComponent<JetpackItem>() != null) TryJetpack();
         if (ip == null || ip.movementInput.sqrMagnitude < 0.01f) return;
         var rb = character.refs.hip != null ? character.refs.hip.GetComponent<Rigidbody>() : null;
         if (rb == null) return;
@@ -163,7 +166,8 @@ public class CharacterItems : MonoBehaviourPun
             UnityEngine.Object.Destroy(character.data.currentItem.gameObject);
             character.data.currentItem = null;
         }
-        if (currentSelectedSlot.IsSome) lastSelectedSlot = currentSelectedSlot;
+        // The slot last selected: scrolling steps on from it.
+        if (slot.IsSome) lastSelectedSlot = slot;
         currentSelectedSlot = slot;
         lastEquippedSlotTime = Time.time;
         if (slot.IsNone) return;
@@ -308,7 +312,8 @@ public class CharacterBalloons : MonoBehaviour
 {
     public Character character;
     public List<TiedBalloon> tiedBalloons = new List<TiedBalloon>();
-    public Material[] balloonColors = Array.Empty<Material>();
+    // Blank placeholder colours: the stand-in draws nothing.
+    public Material[] balloonColors = new[] { "Red", "Yellow", "Blue" }.Select(n => new Material(Shader.Find("Standard")) { name = "Balloon " + n }).ToArray();
     public GameObject popParticle;
     public float balloonFloatAmount = 8f, balloonJumpAmount = 4f;
 

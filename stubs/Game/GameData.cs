@@ -59,6 +59,8 @@ public static class GameData
         var rope = Prefab("Rope", typeof(PhotonView), typeof(Rope));
         var handle = Prefab("ClimbingSpikeHammered", typeof(PhotonView), typeof(ClimbHandle));
         Prefab("ScoutCannonPlaced", typeof(PhotonView), typeof(ScoutCannon));
+        // A set-up stove is a lit campfire that cooks.
+        Prefab("PortableStovePlaced", typeof(PhotonView), typeof(Campfire)).GetComponent<Campfire>().state = Campfire.FireState.Lit;
         Prefab("FlareSmoke", typeof(ParticleSystem));
         Prefab("RopeAnchorWithRope");
         Prefab("RopeAnchorWithRopeAnti");
@@ -108,22 +110,22 @@ public static class GameData
         Add("Bandage", "Bandage", g => { Status(g, CharacterAfflictions.STATUSTYPE.Injury, -0.25f); Consumable(g); }, Crates);
         Add("FirstAidKit", "First Aid Kit", g => { Status(g, CharacterAfflictions.STATUSTYPE.Injury, -0.7f); Uses(g); }, 0, Rarity.Uncommon, 3);
         Add("SportsDrink", "Sports Drink", g => { g.AddComponent<Action_GiveExtraStamina>().amount = 0.5f; Consumable(g); }, Crates);
-        Add("EnergyDrink", "Energy Drink", g => { g.AddComponent<Action_ApplyInfiniteStamina>().buffTime = 8f; Consumable(g); }, 0, Rarity.Uncommon);
+        Add("EnergyDrink", "Energy Drink", g => { g.AddComponent<Action_ApplyInfiniteStamina>().buffTime = 8f; Affliction(g, new Affliction_FasterBoi { totalTime = 8f }); Consumable(g); }, 0, Rarity.Uncommon);
         Add("TrailMix", "Trail Mix", g => { Hunger(g, 0.3f); Consumable(g); }, Crates, tags: Item.ItemTags.Food);
         Add("Granola", "Granola Bar", g => { Hunger(g, 0.4f); Consumable(g); }, 0, tags: Item.ItemTags.Food);
         Add("AirlineFood", "Airline Food", g => { Hunger(g, 0.5f); Consumable(g); }, 0, tags: Item.ItemTags.Food);
         Add("Lantern", "Lantern", g => { var l = g.AddComponent<Lantern>(); l.lanternLight = g.AddComponent<Light>(); g.AddComponent<Action_LightLantern>(); g.AddComponent<StatusField>(); g.AddComponent<Peak.GloomSafeZone>(); }, Crates, Rarity.Uncommon);
         Add("Lantern_Faerie", "Faerie Lantern", g => { var l = g.AddComponent<Lantern>(); l.lanternLight = g.AddComponent<Light>(); g.AddComponent<Action_LightLantern>(); g.AddComponent<StatusField>(); g.AddComponent<DispelFogField>(); }, 0, Rarity.Epic);
         Add("Antidote", "Antidote", g => { Status(g, CharacterAfflictions.STATUSTYPE.Poison, -1f); Consumable(g); }, Crates, Rarity.Uncommon);
-        Add("CureAll", "Cure-All", g => { g.AddComponent<Action_ClearAllStatus>(); Consumable(g); }, 0, Rarity.Epic);
+        Add("CureAll", "Cure-All", g => { Status(g, CharacterAfflictions.STATUSTYPE.Injury, -1f); g.AddComponent<Action_ClearAllStatus>(); g.AddComponent<Breakable>(); Consumable(g); }, 0, Rarity.Epic);
         Add("Jetpack", "Jetpack", g => g.AddComponent<JetpackItem>(), 0, Rarity.Legendary);
         Add("ScoutEffigy", "Scout Effigy", g => g.AddComponent<ScoutEffigy>(), 0, Rarity.Legendary);
         Add("PandorasBox", "Pandora's Lunchbox", g => { Affliction(g, new Affliction_Chaos(0.4f, 0.3f, 0.3f, 0.25f)); Consumable(g); }, 0, Rarity.Epic);
-        Add("Lollipop", "Big Lollipop", g => { g.AddComponent<Action_ApplyInfiniteStamina>().buffTime = 15f; Consumable(g); }, 0, Rarity.Rare, tags: Item.ItemTags.Food);
+        Add("Lollipop", "Big Lollipop", g => { Affliction(g, new Affliction_InfiniteStamina(15f) { drowsyAffliction = new Affliction_AdjustStatusOverTime { totalTime = 10f, statusType = CharacterAfflictions.STATUSTYPE.Drowsy, statusPerSecond = 0.02f } }); Consumable(g); }, 0, Rarity.Rare, tags: Item.ItemTags.Food);
         Add("FortifiedMilk", "Fortified Milk", g => { Affliction(g, new Affliction_Invincibility { totalTime = 10f, isFromMilk = true }); Consumable(g); }, Crates, Rarity.Rare);
         Add("ChainShooter", "Chain Launcher", g => g.AddComponent<VineShooter>(), 0, Rarity.Rare, 1);
         Add("RescueHook", "Rescue Claw", g => g.AddComponent<RescueHook>(), 0, Rarity.Rare, 3);
-        Add("Antigrav", "Anti-Grav Bazooka", g => g.AddComponent<Peak.Action_Antizooka>(), 0, Rarity.Rare, 3);
+        Add("Antigrav", "Anti-Grav Bazooka", g => { g.AddComponent<Peak.Action_Antizooka>(); g.AddComponent<Antigrav>(); }, 0, Rarity.Rare, 3);
         Add("Candle", "Candle", g => g.AddComponent<Candle>(), Crates);
         Add("ScoutCannonItem", "Scout Cannon", g => { g.AddComponent<Action_ConstructableScoutCannonScroll>(); g.AddComponent<Constructable>().constructedPrefab = Resources.Load<GameObject>("ScoutCannonPlaced"); }, Crates, Rarity.Rare);
         Add("BookOfBones", "Book of Bones", g => Consumable(g), Crates, Rarity.Mythic);
@@ -137,7 +139,9 @@ public static class GameData
         Add("Sunscreen", "Sunscreen", g => { Affliction(g, new Affliction_AdjustStatusOverTime { totalTime = 60f, statusType = CharacterAfflictions.STATUSTYPE.Hot, statusPerSecond = -0.01f }); Consumable(g); }, 0);
         Add("ShelfShroom", "Shelf Shroom", g => { g.AddComponent<ShelfShroom>(); Hunger(g, 0.1f); Consumable(g); }, Crates);
         Add("CloudFungus", "Cloud Fungus", g => g.AddComponent<CloudFungus>(), Crates);
-        Add("Parasol", "Parasol", g => g.AddComponent<Parasol>(), Crates, Rarity.Uncommon);
+        Add("Parasol", "Parasol", g => { g.AddComponent<Parasol>(); g.AddComponent<ItemCooking>(); }, Crates, Rarity.Uncommon);
+        Add("PortableStove", "Portable Stove", g => g.AddComponent<Constructable>().constructedPrefab = Resources.Load<GameObject>("PortableStovePlaced"), 0, Rarity.Rare);
+        Add("ScoutCookies", "Scout Cookies", g => { Hunger(g, 0.1f); Uses(g); }, 0, uses: 4, tags: Item.ItemTags.Food);
         // The relic amulets and the Scout's Honor come from statues, never from crates.
         Add("AmuletTenacity", "Amulet of Tenacity", g => g.AddComponent<Peak.Action_HealingGem>(), tags: Item.ItemTags.Amulet);
         Add("AmuletGenerosity", "Amulet of Generosity", g => g.AddComponent<Peak.Action_CloneSelectedItem>(), tags: Item.ItemTags.Amulet);

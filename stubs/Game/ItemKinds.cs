@@ -260,7 +260,12 @@ public class Constructable : ItemComponent
     }
 }
 
-public class JetpackItem : ItemComponent { public float startingFuel = 100f; }
+/// <summary>A jetpack's tank starts full; the holder's use input burns it (CharacterMovement.TryJetpack).</summary>
+public class JetpackItem : ItemComponent
+{
+    public float startingFuel = 100f;
+    private void Start() => GetData(DataEntryKey.Fuel, () => new FloatItemData { Value = startingFuel });
+}
 public class VineShooter : ItemComponent { public float maxLength = 20f; }
 public class Parasol : ItemComponent { public bool isOpen; }
 public class ShelfShroom : ItemComponent { }

@@ -129,6 +129,9 @@ public class Item : MonoBehaviourPun
         if (!CanUsePrimary()) return;
         lastFinishedCast = Time.time;
         foreach (var a in GetComponents<ItemActionBase>()) if (a.OnCastFinished) a.RunAction();
+        // A parasol opens or closes; a constructable item is set up where it is used.
+        if (TryGetComponent<Parasol>(out var parasol)) parasol.isOpen = !parasol.isOpen;
+        GetComponent<Constructable>()?.FinishConstruction();
         OnPrimaryFinishedCast?.Invoke();
     }
 
@@ -180,14 +183,34 @@ public class Item : MonoBehaviourPun
         if (rb != null) rb.isKinematic = value;
     }
 
-    /// <summary>Thrown by the scout holding it.</summary>
+    /// <summary>Thrown by the scout holding it: it leaves their hand and pocket and flies.</summary>
     public void Throw(Character thrower, Vector3 velocity)
     {
         lastThrownCharacter = thrower;
         itemState = ItemState.Ground;
+        holderCharacter = null;
+        if (thrower != null && thrower.data.currentItem == this)
+        {
+            thrower.data.currentItem = null;
+            thrower.player?.EmptySlot(thrower.refs.items.currentSelectedSlot);
+            thrower.refs.items.EquipSlot(Optionable<byte>.None);
+        }
         var rb = GetComponent<Rigidbody>();
         if (rb != null) rb.velocity = velocity;
         GlobalEvents.TriggerItemThrown(this);
+    }
+
+    /// <summary>A moving item on the ground falls over the flat world and comes to rest on it; a breakable one breaks there.</summary>
+    private void FixedUpdate()
+    {
+        var rb = GetComponent<Rigidbody>();
+        if (itemState != ItemState.Ground || rb == null || rb.isKinematic || rb.velocity == Vector3.zero) return;
+        rb.velocity += Physics.gravity * Time.fixedDeltaTime;
+        var pos = transform.position + rb.velocity * Time.fixedDeltaTime;
+        if (pos.y > 0f) { transform.position = pos; return; }
+        transform.position = new Vector3(pos.x, 0f, pos.z);
+        rb.velocity = Vector3.zero;
+        GetComponent<Breakable>()?.Break();
     }
 }
 
@@ -458,16 +481,20 @@ public class Action_ReduceUses : ItemAction
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void RunAction()
     {
-        var it = item;
-        var uses = it.GetData<OptionableIntItemData>(DataEntryKey.ItemUses);
-        if (!uses.HasData) return;
-        uses.Value = Mathf.Max(0, uses.Value - 1);
-        if (it.totalUses > 0) it.SetUseRemainingPercentage((float)uses.Value / it.totalUses);
-        if (uses.Value == 0 && consumeOnFullyUsed) it.StartCoroutine(it.ConsumeDelayed(false));
+        ReduceUsesRPC();
+        var uses = item.GetData<OptionableIntItemData>(DataEntryKey.ItemUses);
+        if (uses.HasData && uses.Value == 0 && consumeOnFullyUsed) item.StartCoroutine(item.ConsumeDelayed(false));
     }
 
+    /// <summary>Takes one use, on every client; the item's own use consumes it when none are left.</summary>
     [PunRPC]
-    public void ReduceUsesRPC() => RunAction();
+    public void ReduceUsesRPC()
+    {
+        var uses = item.GetData<OptionableIntItemData>(DataEntryKey.ItemUses);
+        if (!uses.HasData) return;
+        uses.Value = Mathf.Max(0, uses.Value - 1);
+        if (item.totalUses > 0) item.SetUseRemainingPercentage((float)uses.Value / item.totalUses);
+    }
 }
 
 public class Action_Consume : ItemAction

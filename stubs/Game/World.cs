@@ -148,13 +148,15 @@ public class Campfire : MonoBehaviourPun
                     map.currentSegment = Mathf.Max(map.currentSegment, i + 1);
     }
 
+    /// <summary>A scout starts the cast at the fire: the food in hand goes over it.</summary>
+    public void Interact(Character interactor) => currentlyCookingItem = interactor?.data.currentItem;
+
     /// <summary>Holding food over the fire cooks it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact_CastFinished(Character interactor)
     {
         if (state == FireState.Off) { photonView.RPC(nameof(Light_Rpc), RpcTarget.All); return; }
-        var cooking = interactor?.data.currentItem;
-        currentlyCookingItem = cooking;
+        var cooking = currentlyCookingItem;
         var cooker = cooking != null ? cooking.GetComponent<ItemCooking>() : null;
         if (cooker != null) cooker.photonView.RPC("SyncCookingStateRPC", RpcTarget.All, ItemCooking.NetworkedCooking.Cook);
     }
@@ -351,8 +353,15 @@ public class BreakableBridge : MonoBehaviour
 
 public class Breakable : MonoBehaviourPun
 {
+    public bool alreadyBroke;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Break() => PhotonNetwork.Destroy(gameObject);
+    public void Break()
+    {
+        if (alreadyBroke) return;
+        alreadyBroke = true;
+        PhotonNetwork.Destroy(gameObject);
+    }
 }
 
 public class ClimbModifierSurface : MonoBehaviour

@@ -89,8 +89,10 @@ namespace UnityEngine.InputSystem.Controls
         private int pressedFrame = -1, releasedFrame = -1;
         public ButtonControl() { }
         internal ButtonControl(Func<bool> held) { this.held = held; }
-        internal void Press() { if (!down) pressedFrame = Time.frameCount + 1; down = true; }
-        internal void Release() { if (down) releasedFrame = Time.frameCount + 1; down = false; }
+        /// <summary>Stand-in's own call: holds the button down from the next frame on.</summary>
+        public void Press() { if (!down) pressedFrame = Time.frameCount + 1; down = true; }
+        /// <summary>Stand-in's own call: lets the button go.</summary>
+        public void Release() { if (down) releasedFrame = Time.frameCount + 1; down = false; }
         /// <summary>Stand-in's own call: a click that reads as pressed during the next frame.</summary>
         public void Click() { pressedFrame = Time.frameCount + 1; releasedFrame = Time.frameCount + 2; }
         public bool isPressed => held != null ? held() : down;
