@@ -55,4 +55,28 @@ public class BloodMoonTests
         }
         finally { BloodMoon.DevStart(0); Engine.Run(3f); }
     }
+
+    [Fact]
+    public void OnALevelWithTheGloomTheMeteorsAreGlassAndAHitAddsGlass()
+    {
+        var me = game.NewRun("Level_1");
+        Assert.True(BloodMoon.GloomRun);
+        me.WarpPlayerRPC(new Vector3(0f, 0f, 100f), false);
+        BloodMoon.DevFirst = BloodMoon.Hazard.Meteors;
+        BloodMoon.DevStart(1);
+        int mark = game.Mark;
+        try
+        {
+            Engine.Run(10f);
+            Assert.Contains(game.Since(mark), l => l == "Hit by a glass meteor.");
+            Assert.DoesNotContain(game.Since(mark), l => l == "Hit by a meteor.");
+            Assert.True(me.data.petrifyAmount > 0);
+        }
+        finally
+        {
+            BloodMoon.DevStart(0);
+            BloodMoon.DevFirst = null;
+            Engine.Run(3f);
+        }
+    }
 }

@@ -39,7 +39,7 @@ public sealed class GameFixture : ILogListener
     public IEnumerable<string> Since(int mark) => Log.Skip(mark);
 
     /// <summary>A new run: back to the airport, then a level with the local scout in it.</summary>
-    public Character NewRun()
+    public Character NewRun(string level = "Level_0")
     {
         // Every run draws the same dice, whichever tests ran before it.
         UnityEngine.Random.InitState(1);
@@ -48,7 +48,7 @@ public sealed class GameFixture : ILogListener
         SceneManager.LoadScene("Airport");
         Game.SpawnLocal();
         Engine.Run(0.5f);
-        SceneManager.LoadScene("Level_0");
+        SceneManager.LoadScene(level);
         var me = Game.SpawnLocal();
         Engine.Run(1f);
         Engine.Errors.Clear();

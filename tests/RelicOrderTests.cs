@@ -25,6 +25,9 @@ public class RelicOrderTests
             var dealt = Statues();
             // The statues were baked Ambition, Generosity, Initiative, Tenacity, then round again.
             for (int i = 0; i < dealt.Length; i++) Assert.Equal(order[i % 4], dealt[i].ToString());
+            // Each statue's piece wears the look of the amulet it was dealt.
+            Assert.All(Object.FindObjectsByType<FakeItem>(FindObjectsSortMode.None),
+                f => Assert.Equal(f.realItemPrefab.gameObject.name, f.GetComponent<Renderer>().sharedMaterial.name));
             Assert.Equal(dealt[0], Suns.Current);
 
             game.NewRun();

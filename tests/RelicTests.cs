@@ -16,7 +16,10 @@ public class RelicTests
     public void APickedUpAmuletOffersItsCardsAndBindingOneRaisesTheMoonThatEndsWithTheRun()
     {
         var me = game.NewRun();
-        me.player.AddItem(Hands.Prefab("AmuletAmbition").itemID, null, out _);
+        var statue = Object.FindObjectsByType<FakeItem>(FindObjectsSortMode.None).OrderBy(f => f.transform.position.z).First();
+        me.WarpPlayerRPC(statue.transform.position + Vector3.back, false);
+        statue.Interact(me);
+        me.WarpPlayerRPC(MapHandler.Instance.segments[0].reconnectSpawnPos.position, false);
         Engine.Run(2f);
         Assert.True(ChoiceScreen.IsOpen);
         Assert.Equal(new[] { "Glucose Engine", "Adrenaline Rush", "Momentum Flow" }, Hands.Cards());

@@ -44,6 +44,18 @@ public class SunTests
     }
 
     [Fact]
+    public void OnTheYellowShoreSprintingWithNoStaminaLeftMakesTheScoutDrowsy()
+    {
+        var me = OnTheShoreOffSafeGround();
+        me.data.currentStamina = 0.05f;
+        GameFixture.Keyboard.Press(UnityEngine.InputSystem.Key.W);
+        GameFixture.Keyboard.Press(UnityEngine.InputSystem.Key.LeftShift);
+        Engine.Run(1.5f);
+        GameFixture.Keyboard.ReleaseAll();
+        Assert.True(me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy) > 0f);
+    }
+
+    [Fact]
     public void AnOpenParasolSparesItsHolderFromTheSunUntilItsShadeBurnsAndSunscreenSparesTheWearer()
     {
         var me = OnTheShoreOffSafeGround();

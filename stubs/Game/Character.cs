@@ -194,7 +194,12 @@ public class Character : MonoBehaviourPun
             usage -= fromExtra;
         }
         data.currentStamina = Mathf.Max(0f, data.currentStamina - usage);
+        lastStaminaUse = Time.time;
     }
+
+    // Stamina comes back only once the scout has stopped spending it for a moment.
+    private float lastStaminaUse = float.NegativeInfinity;
+    private const float StaminaRestSeconds = 1f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddStamina(float add) => data.currentStamina = Mathf.Min(GetMaxStamina(), data.currentStamina + add);
@@ -313,8 +318,9 @@ public class Character : MonoBehaviourPun
         if (data.fallSeconds > 0f) data.fallSeconds = Mathf.Max(0f, data.fallSeconds - dt);
         if (data.dead) { data.sinceDied += dt; return; }
         float max = GetMaxStamina();
-        if (data.currentStamina < max) data.currentStamina = Mathf.Min(max, data.currentStamina + 0.2f * dt);
-        else data.currentStamina = max;
+        if (data.currentStamina > max) data.currentStamina = max;
+        else if (Time.time - lastStaminaUse >= StaminaRestSeconds) data.currentStamina = Mathf.Min(max, data.currentStamina + 0.2f * dt);
+        data.outOfStaminaFor = data.currentStamina <= 0f ? data.outOfStaminaFor + dt : 0f;
         if (!data.passedOut && max <= 0f) RPCA_PassOut();
         if (refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) >= 1f && !data.isInvincible) RPCA_Die(Center);
         data.fullyPassedOut = data.passedOut;

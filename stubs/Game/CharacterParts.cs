@@ -85,6 +85,7 @@ public class CharacterMovement : MonoBehaviour
         // Holding use with a jetpack in hand flies it.
         if (ip != null && ip.usePrimaryIsPressed && character.data.currentItem != null
             && character.data.currentItem.GetComponent<JetpackItem>() != null) TryJetpack();
+        if (ip != null && ip.jumpWasPressed && character.data.isGrounded) JumpRpc(false);
         if (ip == null || ip.movementInput.sqrMagnitude < 0.01f) return;
         var rb = character.refs.hip != null ? character.refs.hip.GetComponent<Rigidbody>() : null;
         if (rb == null) return;

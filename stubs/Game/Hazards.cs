@@ -227,7 +227,8 @@ public class MushroomZombie : MonoBehaviourPun
     public Character currentTarget;
     public float initialWakeUpTime = 2f, chaseTimeBeforeSprint = 3f, zombieSprintDistance = 10f, zombieLungeDistance = 4f,
         lungeTime = 1f, lungeRecoveryTime = 5f, biteStunTime = 8f;
-    private float targetUntil;
+    private float targetUntil, stateSince, restUntil;
+    private const float WalkSpeed = 3f, SprintSpeed = 6f, BiteReach = 1f, LungeKnockdown = 3f;
 
     private void Awake()
     {
@@ -235,7 +236,9 @@ public class MushroomZombie : MonoBehaviourPun
         if (character != null) { character.isBot = true; character.isZombie = true; }
     }
 
-    public void WakeUpFromSleep() { if (currentState == State.Asleep) currentState = State.Chasing; }
+    public void WakeUpFromSleep() { if (currentState == State.Asleep) Enter(State.WakingUp); }
+
+    private void Enter(State state) { currentState = state; stateSince = Time.time; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TargetIsValid(Character target) => target != null && !target.data.dead && !target.isBot;
@@ -252,20 +255,44 @@ public class MushroomZombie : MonoBehaviourPun
         PhotonNetwork.Destroy(gameObject);
     }
 
+    /// <summary>
+    /// Wakes up over initialWakeUpTime, then chases its target: walking, sprinting once it has chased for
+    /// chaseTimeBeforeSprint within zombieSprintDistance, and lunging from zombieLungeDistance for lungeTime.
+    /// A lunge that reaches the target bites and lies it down for biteStunTime; one that misses for a few
+    /// seconds; it rests lungeRecoveryTime before lunging again. A knocked-down zombie does not move.
+    /// </summary>
     private void Update()
     {
-        if (currentState != State.Chasing || character == null || !photonView.IsMine) return;
+        if (character == null || !photonView.IsMine) return;
+        if (currentState == State.WakingUp && Time.time - stateSince >= initialWakeUpTime) Enter(State.Chasing);
+        if (currentState != State.Chasing && currentState != State.Lunging) return;
         if (currentTarget != null && !TargetIsValid(currentTarget)) currentTarget = null;
-        if (currentTarget == null) return;
+        if (currentTarget == null || character.data.fallSeconds > 0f) return;
         var to = currentTarget.Center - character.Center;
         to.y = 0f;
-        if (to.magnitude < 1f)
+        float dist = to.magnitude;
+        if (currentState == State.Lunging)
         {
-            currentTarget.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Spores, 0.1f);
-            currentTarget.Fall(biteStunTime * 0.1f);
+            if (dist <= BiteReach)
+            {
+                currentTarget.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Spores, 0.1f);
+                EndLunge(biteStunTime);
+                return;
+            }
+            if (Time.time - stateSince >= lungeTime) { EndLunge(LungeKnockdown); return; }
+            character.transform.position += to.normalized * Mathf.Min(dist, zombieLungeDistance / Mathf.Max(0.1f, lungeTime) * 1.5f * Time.deltaTime);
             return;
         }
-        character.transform.position += to.normalized * Mathf.Min(to.magnitude, 3f * Time.deltaTime);
+        if (dist <= zombieLungeDistance && Time.time >= restUntil) { Enter(State.Lunging); return; }
+        bool sprint = Time.time - stateSince >= chaseTimeBeforeSprint && dist <= zombieSprintDistance;
+        character.transform.position += to.normalized * Mathf.Min(dist, (sprint ? SprintSpeed : WalkSpeed) * Time.deltaTime);
+    }
+
+    private void EndLunge(float knockdown)
+    {
+        character.Fall(knockdown);
+        restUntil = Time.time + lungeRecoveryTime;
+        Enter(State.Chasing);
     }
 }
 

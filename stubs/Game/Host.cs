@@ -16,6 +16,12 @@ public static class Game
         Biome.BiomeType.Shore, Biome.BiomeType.Tropics, Biome.BiomeType.Alpine, Biome.BiomeType.Caldera,
         Biome.BiomeType.KilnIntro, Biome.BiomeType.Volcano, Biome.BiomeType.Caldera,
     };
+    // Level_1: the Mesa and the Gloom stand where Level_0 has the Alpine and the Caldera.
+    private static readonly Biome.BiomeType[] MesaGloomBiomes =
+    {
+        Biome.BiomeType.Shore, Biome.BiomeType.Tropics, Biome.BiomeType.Mesa, Biome.BiomeType.Gloom,
+        Biome.BiomeType.KilnIntro, Biome.BiomeType.Volcano, Biome.BiomeType.Caldera,
+    };
     private static readonly SpawnPool[] Pools =
     {
         SpawnPool.LuggageBeach, SpawnPool.LuggageJungle, SpawnPool.LuggageTundra, SpawnPool.LuggageCaldera,
@@ -135,7 +141,8 @@ public static class Game
         Make<MushroomZombieSpawner>("ZombieSpawner").mushroomZombiePrefab = Resources.Load<GameObject>("MushroomZombie").GetComponent<MushroomZombie>();
 
         var map = Make<MapHandler>("Map");
-        map.segments = Enumerable.Range(0, Biomes.Length).Select(i => Section(map.transform, i)).ToArray();
+        var biomes = scene == "Level_1" ? MesaGloomBiomes : Biomes;
+        map.segments = Enumerable.Range(0, biomes.Length).Select(i => Section(map.transform, i, biomes[i])).ToArray();
         Make<PeakSequence>("Peak", new Vector3(0f, 0f, SectionLength * (int)Segment.Peak + 150f));
 
         var scoutmaster = Character.Build("Scoutmaster");
@@ -146,25 +153,43 @@ public static class Game
     }
 
     /// <summary>One section: its ground and biome, spawn, statue, crates and the campfire at its top.</summary>
-    private static MapSegment Section(Transform map, int i)
+    private static MapSegment Section(Transform map, int i, Biome.BiomeType biome)
     {
         float z = i * SectionLength;
         var parent = new GameObject("Segment " + (Segment)(byte)i);
         parent.transform.SetParent(map, false);
         parent.transform.position = new Vector3(0f, 0f, z);
-        Make<Biome>("Biome", new Vector3(0f, 0f, z), parent.transform).biomeType = Biomes[i];
+        Make<Biome>("Biome", new Vector3(0f, 0f, z), parent.transform).biomeType = biome;
         var spawn = new GameObject("Spawn").transform;
         spawn.SetParent(parent.transform, false);
         spawn.position = new Vector3(0f, 0f, z + 5f);
 
         var statue = Make<PropSpawner_AmuletStatues>("Statue", new Vector3(10f, 0f, z + 60f), parent.transform);
-        Make<FakeItem>("Amulet", statue.transform.position + Vector3.up, statue.transform).realItemPrefab =
-            Resources.Load<GameObject>(Amulets[i % Amulets.Length]).GetComponent<Item>();
+        var amulet = Resources.Load<GameObject>(Amulets[i % Amulets.Length]).GetComponent<Item>();
+        var piece = Make<FakeItem>("Amulet", statue.transform.position + Vector3.up, statue.transform);
+        piece.realItemPrefab = amulet;
+        // The statue's piece: a blank mesh in its amulet's look.
+        piece.gameObject.AddComponent<MeshFilter>().mesh = new Mesh { name = "Amulet" };
+        piece.gameObject.AddComponent<MeshRenderer>().sharedMaterials = amulet.GetComponent<Renderer>().sharedMaterials;
 
         Crate<Luggage>(parent.transform, "Luggage", new Vector3(-6f, 0f, z + 20f), Pools[i], 3);
         Crate<Luggage>(parent.transform, "Big Luggage", new Vector3(6f, 0f, z + 40f), Pools[i], 4);
         if (i == 1) Crate<Luggage>(parent.transform, "Ancient Luggage", new Vector3(0f, 0f, z + 80f), SpawnPool.LuggageAncient | Pools[i], 3).curse = 0.1f;
         if (i == 2) Crate<RespawnChest>(parent.transform, "Revive Statue", new Vector3(0f, 0f, z + 100f), SpawnPool.LuggageClimber, 2);
+        if (i == 1) Crate<Luggage>(parent.transform, "Explorer's Luggage", new Vector3(-12f, 0f, z + 120f), Pools[i], 3);
+        if (i == 2)
+        {
+            // The clown's crate is rigged: opening it lets out a sleep gas that makes scouts near it drowsy.
+            var clown = Crate<Luggage>(parent.transform, "Clown Luggage", new Vector3(12f, 0f, z + 120f), Pools[i], 3);
+            var gas = new GameObject("SleepGas");
+            gas.SetActive(false);
+            gas.transform.SetParent(clown.transform, false);
+            gas.AddComponent<ParticleSystem>();
+            var field = gas.AddComponent<StatusField>();
+            field.statusType = CharacterAfflictions.STATUSTYPE.Drowsy;
+            field.statusAmountPerSecond = 0.05f;
+            clown.activateOnOpen = gas;
+        }
 
         var top = new GameObject("Campfire " + i);
         top.transform.SetParent(parent.transform, false);
@@ -172,7 +197,7 @@ public static class Game
         var fire = Make<Campfire>("Campfire", top.transform.position, top.transform);
         fire.gameObject.AddComponent<PhotonView>();
         fire.moraleBoost = new[] { ScriptableObject.CreateInstance<SFX_Instance>() };
-        return new MapSegment { biome = Biomes[i], segmentParent = parent, segmentCampfire = top, reconnectSpawnPos = spawn };
+        return new MapSegment { biome = biome, segmentParent = parent, segmentCampfire = top, reconnectSpawnPos = spawn };
     }
 
     private static T Crate<T>(Transform parent, string name, Vector3 at, SpawnPool pool, int spots) where T : Luggage

@@ -109,6 +109,13 @@ public class DayNightManager : MonoBehaviourPun
     {
         bool day = timeOfDay >= dayStart && timeOfDay < dayEnd;
         isDay = day ? 1f : 0f;
+        // The sun climbs from the horizon at dayStart, stands overhead at midday and sets at dayEnd,
+        // then passes under the world by night; the moon runs opposite it.
+        float night = 24f - (dayEnd - dayStart);
+        float angle = day ? (timeOfDay - dayStart) / (dayEnd - dayStart) * 180f
+            : 180f + Mathf.Repeat(timeOfDay - dayEnd, 24f) / Mathf.Max(0.01f, night) * 180f;
+        if (sun != null) sun.transform.rotation = Quaternion.Euler(angle, 0f, 0f);
+        if (moon != null) moon.transform.rotation = Quaternion.Euler(angle - 180f, 0f, 0f);
         if (sun != null)
         {
             sun.enabled = day;
@@ -334,6 +341,13 @@ public class FakeItem : MonoBehaviour
 {
     public Item realItemPrefab;
     public string itemName = "";
+
+    /// <summary>Picked up off its statue: the scout gets the real item, and the piece is gone from the statue.</summary>
+    public void Interact(Character interactor)
+    {
+        if (realItemPrefab == null || interactor?.player == null || !interactor.player.AddItem(realItemPrefab.itemID, null, out _)) return;
+        gameObject.SetActive(false);
+    }
 }
 
 public class SingleItemSpawner : MonoBehaviour { public GameObject prefab; }

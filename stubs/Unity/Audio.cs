@@ -108,7 +108,7 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal static string[] BuildOrder = { "Title", "Airport", "Level_0" };
+        internal static string[] BuildOrder = { "Title", "Airport", "Level_0", "Level_1" };
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;

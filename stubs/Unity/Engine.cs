@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's player loop (UnityEngine): the host calls Engine.Frame() to run
-// one frame - Start, FixedUpdate, Update, coroutines, Invoke timers, LateUpdate, OnGUI, then the objects
+// one frame - Start, FixedUpdate, collisions, Update, coroutines, Invoke timers, LateUpdate, OnGUI, then the objects
 // destroyed this frame go. Also Time, Debug, Resources, Application and Screen.
 using System;
 using System.Collections;
@@ -188,6 +188,7 @@ namespace UnityEngine
             foreach (var mb in behaviours)
                 if (!mb.started && Live(mb)) { mb.started = true; Call(mb, "Start"); }
             foreach (var mb in behaviours) if (mb.started && Live(mb)) Call(mb, "FixedUpdate");
+            Physics.Collide();
             foreach (var mb in behaviours) if (mb.started && Live(mb)) Call(mb, "Update");
             foreach (var timer in timers.Where(t => t.At <= Time.time).ToList())
             {

@@ -1,6 +1,10 @@
 // Stand-in for Unity's physics (UnityEngine): a flat world. Rays and casts hit the ground plane at
-// height 0 (a collider on the "Terrain" layer) and nothing else; rigidbodies hold their data.
+// height 0 (a collider on the "Terrain" layer) and nothing else; rigidbodies hold their data, and a
+// moving one whose collider comes within reach of another body's sends both OnCollisionEnter.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -131,6 +135,53 @@ namespace UnityEngine
                     ground = go.AddComponent<BoxCollider>();
                 }
                 return ground;
+            }
+        }
+
+        private static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+
+        /// <summary>Once a frame, after FixedUpdate: each moving rigidbody's collider that meets another body's collider starts a collision, sent to both sides (disabled behaviours too, as Unity does).</summary>
+        internal static void Collide()
+        {
+            var bodies = Engine.Find<Collider>(false).Where(c => c.enabled && !c.isTrigger && c.attachedRigidbody != null).ToList();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var a in bodies)
+            {
+                var ra = a.attachedRigidbody;
+                if (ra.isKinematic || ra.velocity == Vector3.zero) continue;
+                foreach (var b in bodies)
+                {
+                    var rb = b.attachedRigidbody;
+                    if (rb == ra || b.transform.root == a.transform.root
+                        || Vector3.Distance(a.transform.position, b.transform.position) > Reach(a) + Reach(b)) continue;
+                    var pair = a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a);
+                    if (!now.Add(pair) || touching.Contains(pair)) continue;
+                    var point = (a.transform.position + b.transform.position) * 0.5f;
+                    var normal = (a.transform.position - b.transform.position).normalized;
+                    // Each side is told the other's velocity relative to its own.
+                    Send(a, b, rb.velocity - ra.velocity, point, normal);
+                    Send(b, a, ra.velocity - rb.velocity, point, -normal);
+                }
+            }
+            touching = now;
+        }
+
+        private static float Reach(Collider c) => c switch
+        {
+            SphereCollider s => s.radius,
+            CapsuleCollider s => s.radius,
+            BoxCollider s => Mathf.Max(s.size.x, Mathf.Max(s.size.y, s.size.z)) * 0.5f,
+            _ => 0.5f,
+        } * c.transform.lossyScale.x;
+
+        private static void Send(Collider self, Collider other, Vector3 relative, Vector3 point, Vector3 normal)
+        {
+            var collision = new Collision { collider = other, relativeVelocity = relative, contacts = new[] { new ContactPoint { point = point, normal = normal } } };
+            foreach (var mb in self.GetComponents<MonoBehaviour>())
+            {
+                var m = mb.GetType().GetMethod("OnCollisionEnter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Collision) }, null);
+                try { m?.Invoke(mb, new object[] { collision }); }
+                catch (TargetInvocationException e) { Engine.Report(e.InnerException ?? e); }
             }
         }
 
