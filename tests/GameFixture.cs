@@ -47,7 +47,8 @@ public sealed class GameFixture : ILogListener
         Keyboard.ReleaseAll();
         SceneManager.LoadScene("Airport");
         Game.SpawnLocal();
-        Engine.Run(0.5f);
+        // Long enough for the airport's every-3-seconds clear-out of the last run's room keys.
+        Engine.Run(3.5f);
         SceneManager.LoadScene(level);
         var me = Game.SpawnLocal();
         Engine.Run(1f);

@@ -31,6 +31,20 @@ public class KitTests
     }
 
     [Fact]
+    public void AScoutWhoDropsToTheTitleAndRejoinsTheRunningGameGetsTheirKitBack()
+    {
+        game.NewRun();
+        RunState.SetRelic(RelicGem.Tenacity, RelicTrigger.Healing);
+        Engine.Run(1.5f);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+        Engine.Run(0.5f);
+        Game.Rejoin();
+        Engine.Run(0.5f);
+        Assert.Equal("the lobby", Kit.From);
+        Assert.Equal(RelicTrigger.Healing, RunState.Relics[RelicGem.Tenacity]);
+    }
+
+    [Fact]
     public void ASavedRunContinuedLaterBringsTheScoutsKitBackFromTheCampfireSave()
     {
         var me = game.NewRun();

@@ -22,13 +22,33 @@ public class RunReportTests
 
         me.RPCA_Die(me.Center);
         Engine.Run(0.2f);
-        var button = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "RunReportButton");
-        Hands.Click(button);
-        var texts = string.Join("\n", Hands.Texts());
+        var texts = Report(out var button);
         Assert.Contains("RUN REPORT", texts);
         Assert.Contains("Reached the Shore", texts);
         Assert.Contains("Crates opened  1", texts);
         Assert.Contains("Patched Airfoil", texts);
         Assert.Equal("TIMELINE", button.GetComponentInChildren<TMPro.TMP_Text>().text);
+    }
+
+    [Fact]
+    public void ReachingThePeakEndsTheRunAsAWinWhoseReportNamesThePeakAndShowsTheBadges()
+    {
+        var me = game.NewRun();
+        Badges.Take(BadgeId.BundledUp, "");
+        Game.Reach(Segment.Peak);
+        me.WarpPlayerRPC(Object.FindFirstObjectByType<PeakSequence>().transform.position, false);
+        Engine.Run(0.2f);
+        Assert.NotNull(Object.FindFirstObjectByType<EndScreen>().peakBanner);
+        var texts = Report(out _);
+        Assert.Contains("Reached the Peak", texts);
+        Assert.Contains("BUNDLED UP", texts);
+    }
+
+    /// <summary>The results screen's run report, as its button opens it.</summary>
+    private static string Report(out Button button)
+    {
+        button = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "RunReportButton");
+        Hands.Click(button);
+        return string.Join("\n", Hands.Texts());
     }
 }

@@ -20,6 +20,8 @@ public class TranslationTests
         {
             Assert.Equal("<b>Laisser</b>", Loc.T("<b>Leave it</b>"));
             Assert.Equal("Poches 3 → 5", Loc.T("Pockets 3 → 5"));
+            // A line the mod's table lacks comes in the game's own wording.
+            Assert.Equal("Bobine de corde", Loc.T("Rope Spool"));
 
             // The crate screen's button and key hint, as drawn.
             var me = game.NewRun();

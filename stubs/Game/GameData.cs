@@ -1,8 +1,10 @@
 // Stand-in for the game's data (global namespace): the item database with the items the plug-in
 // looks up (by role, component and prefab name), their loot pools, and the other prefabs the game
-// spawns by name (tied balloons, tornadoes, zombies, placed ropes and pitons).
+// spawns by name (tied balloons, tornadoes, zombies, placed ropes and pitons); the game's text table
+// with the items' names in English and French, and its badges with blank pictures.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Peak.Afflictions;
 using Photon.Pun;
 using UnityEngine;
@@ -65,6 +67,15 @@ public static class GameData
         Prefab("RopeAnchorWithRope");
         Prefab("RopeAnchorWithRopeAnti");
         Prefab("ShittyPiton", typeof(ShittyPiton)).GetComponent<ShittyPiton>().crack = Prefab("PitonCrack");
+        // The badges the game awards, by achievement, each with a blank picture.
+        Prefab("BadgeManager", typeof(BadgeManager)).GetComponent<BadgeManager>().badgeData =
+            new[] { 6, 8, 9, 10, 11, 13, 15, 16, 17, 18, 19, 22, 24, 27, 30, 41, 42, 45, 46, 49, 50, 52, 56, 57, 62, 66 }.Select(a =>
+            {
+                var badge = ScriptableObject.CreateInstance<BadgeData>();
+                badge.linkedAchievement = (ACHIEVEMENTTYPE)a;
+                badge.icon = new Texture2D(8, 8) { name = "Badge " + a };
+                return badge;
+            }).ToArray();
     }
 
     private static Item Add(string prefab, string ui, Action<GameObject> parts, SpawnPool pools = 0,
@@ -83,8 +94,31 @@ public static class GameData
         loot.spawnLocations = pools;
         loot.Rarity = rarity;
         database.itemLookup[item.itemID] = item;
+        LocalizedText.mainTable["NAME_" + prefab.ToUpperInvariant()] = new List<string> { ui, French[prefab] };
         return item;
     }
+
+    // The items' names in French, as the game's text table holds them.
+    private static readonly Dictionary<string, string> French = new Dictionary<string, string>
+    {
+        ["RopeSpool"] = "Bobine de corde", ["AntiRopeSpool"] = "Bobine d'anti-corde", ["RopeShooter"] = "Canon à corde",
+        ["RopeShooterAnti"] = "Canon à anti-corde", ["ClimbingSpike"] = "Piton", ["Glider"] = "Planeur", ["Balloon"] = "Ballon",
+        ["BalloonBunch"] = "Grappe de ballons", ["Bandage"] = "Bandage", ["FirstAidKit"] = "Trousse de secours",
+        ["SportsDrink"] = "Boisson isotonique", ["EnergyDrink"] = "Boisson énergisante", ["TrailMix"] = "Mélange du randonneur",
+        ["Granola"] = "Barre de céréales", ["AirlineFood"] = "Plateau-repas", ["Lantern"] = "Lanterne",
+        ["Lantern_Faerie"] = "Lanterne féerique", ["Antidote"] = "Antidote", ["CureAll"] = "Panacée", ["Jetpack"] = "Jetpack",
+        ["ScoutEffigy"] = "Effigie de scout", ["PandorasBox"] = "Boîte à repas de Pandore", ["Lollipop"] = "Grosse sucette",
+        ["FortifiedMilk"] = "Lait enrichi", ["ChainShooter"] = "Lance-chaîne", ["RescueHook"] = "Griffe de secours",
+        ["Antigrav"] = "Bazooka anti-gravité", ["Candle"] = "Bougie", ["ScoutCannonItem"] = "Canon à scout",
+        ["BookOfBones"] = "Livre des os", ["CursedSkull"] = "Crâne maudit", ["RitualDagger"] = "Dague rituelle",
+        ["Napberry"] = "Baie-sieste", ["RedBerry"] = "Baie rouge", ["Flare"] = "Fusée éclairante", ["Backpack"] = "Sac à dos",
+        ["Fannypack"] = "Banane", ["Sunscreen"] = "Crème solaire", ["ShelfShroom"] = "Champignon-étagère",
+        ["CloudFungus"] = "Champignon-nuage", ["Parasol"] = "Ombrelle", ["PortableStove"] = "Réchaud portatif",
+        ["ScoutCookies"] = "Biscuits de scout", ["AmuletTenacity"] = "Amulette de ténacité",
+        ["AmuletGenerosity"] = "Amulette de générosité", ["AmuletInitiative"] = "Amulette d'initiative",
+        ["AmuletAmbition"] = "Amulette d'ambition", ["ScoutsHonor"] = "Honneur du scout", ["Bugle"] = "Clairon",
+        ["Binoculars"] = "Jumelles", ["Compass"] = "Boussole", ["Frisbee"] = "Frisbee", ["BingBong"] = "Bing Bong",
+    };
 
     private static void Consumable(GameObject go) => go.AddComponent<Action_Consume>();
     private static void Uses(GameObject go) => go.AddComponent<Action_ReduceUses>().consumeOnFullyUsed = true;

@@ -243,8 +243,8 @@ public class EndScreen : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
 
-    /// <summary>The run is over: the results screen with its timeline, end time and NEXT.</summary>
-    public static EndScreen Show()
+    /// <summary>The run is over: the results screen with its timeline, end time, NEXT and the banner of a win or a loss.</summary>
+    public static EndScreen Show(bool won = false)
     {
         var root = new GameObject("EndScreen", typeof(RectTransform));
         root.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
@@ -255,6 +255,8 @@ public class EndScreen : MonoBehaviour
         var next = GUIManager.Rect(screen.buttons.transform, "Next");
         screen.nextButton = next.gameObject.AddComponent<Button>();
         GUIManager.Rect(next, "Label").gameObject.AddComponent<TextMeshProUGUI>().text = "NEXT";
+        var banner = GUIManager.Rect(root.transform, won ? "PeakBanner" : "DeadBanner").gameObject;
+        if (won) screen.peakBanner = banner; else screen.deadBanner = banner;
         return screen;
     }
 }

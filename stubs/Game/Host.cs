@@ -42,15 +42,31 @@ public static class Game
         PhotonNetwork.OfflineMode = true;
     }
 
+    // The level the squad is playing and its run, which a scout who dropped out comes back to.
+    private static (string Level, Guid Run) running;
+
     /// <summary>The local scout joins the scene: body, inventory and the game's spawn call.</summary>
-    public static Character SpawnLocal(string name = "Scout")
+    public static Character SpawnLocal(string name = "Scout") => Spawn(name, nameof(CharacterSpawner.RPC_NewPlayerSpawn));
+
+    private static Character Spawn(string name, string spawnRpc)
     {
         var at = SpawnPoint();
         var c = Character.Spawn(name, at, true, PhotonNetwork.LocalPlayer.ActorNumber);
         Player.localPlayer = Inventory(c);
         Character.observedCharacter = c;
-        UnityEngine.Object.FindFirstObjectByType<CharacterSpawner>()?.photonView.RPC(nameof(CharacterSpawner.RPC_NewPlayerSpawn), RpcTarget.All);
+        UnityEngine.Object.FindFirstObjectByType<CharacterSpawner>()?.photonView.RPC(spawnRpc, RpcTarget.All);
+        if (RunManager.Instance != null) running = (SceneManager.GetActiveScene().name, RunManager.Instance.RunId);
         return c;
+    }
+
+    /// <summary>A scout who dropped out (to the title, or joining late) comes back to the running game: back in the room, the level loads under the run's id, and the game spawns them as a returning scout.</summary>
+    public static Character Rejoin()
+    {
+        var run = running;
+        PhotonNetwork.ReconnectAndRejoin();
+        SceneManager.LoadScene(run.Level);
+        RunManager.Instance.RunId = run.Run;
+        return Spawn("Scout", nameof(CharacterSpawner.RPC_ReconnectingPlayerSpawn));
     }
 
     /// <summary>Another scout joins the room and the scene (played from their own machine, not simulated here).</summary>

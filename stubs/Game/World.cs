@@ -48,6 +48,16 @@ public class MapHandler : Singleton<MapHandler>
 public class MountainProgressHandler : Singleton<MountainProgressHandler>
 {
     public float peakRadius = 20f;
+    private bool summited;
+
+    /// <summary>A scout who reaches the peak ends the run as a win, on the results screen.</summary>
+    private void Update()
+    {
+        if (summited || !Character.AllCharacters.Any(c => !c.isBot && !c.data.dead && IsAtPeak(c.Center))) return;
+        summited = true;
+        EndScreen.Show(won: true);
+    }
+
     public bool IsAtPeak(Vector3 position)
     {
         var peak = FindFirstObjectByType<PeakSequence>();
@@ -501,7 +511,12 @@ public class LoadingScreenHandler : RetrievableResourceSingleton<LoadingScreenHa
     public LoadingScreen loadingScreenPrefabPlane;
 }
 
-public class NextLevelService { public int NextLevelIndexOrFallback; }
+/// <summary>Today's level: the levels take turns, one a day.</summary>
+public class NextLevelService
+{
+    public int NextLevelIndexOrFallback =>
+        (int)(DateTime.UtcNow.Date - DateTime.UnixEpoch).TotalDays % UnityEngine.SceneManagement.SceneManager.BuildOrder.Count(s => s.StartsWith("Level_"));
+}
 
 public static class GameHandler
 {
