@@ -343,6 +343,13 @@ namespace Photon.Pun
             return room;
         }
 
+        /// <summary>Stand-in's own call: an event another player in the room raised reaches this machine.</summary>
+        public static void ReceiveEvent(int sender, byte eventCode, object eventContent)
+        {
+            var ev = new EventData { Code = eventCode, CustomData = eventContent, Sender = sender };
+            Announce(t => (t as IOnEventCallback)?.OnEvent(ev));
+        }
+
         public static void LeaveRoom()
         {
             if (!InRoom) return;

@@ -12,6 +12,8 @@ public class AmbianceTests
     public void TheTitleScreensSkyGoesBloodRedAndItsFilterFadesInWhenSet()
     {
         SceneManager.LoadScene("Title");
+        // Whatever sky the last scene left, the title's own tint paints it over.
+        Shader.SetGlobalColor("SkyTopColor", Color.black);
         Engine.Frame();
         Assert.Equal(Ambiance.SkyTop, Shader.GetGlobalColor("SkyTopColor"));
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -24,7 +25,9 @@ public class LuckTests
             if (ChoiceScreen.IsOpen && !System.Array.Exists(Hands.Texts(), t => t == "THE MOUNTAIN PROVIDES")) Hands.Take(Key.Digit1);
         }
         Assert.Contains("THE MOUNTAIN PROVIDES", Hands.Texts());
+        int held = me.player.itemSlots.Count(s => !s.IsEmpty());
         Hands.Take(Key.Digit1);
+        Assert.Equal(held + 1, me.player.itemSlots.Count(s => !s.IsEmpty()));
         Assert.Contains(game.Log, l => l.StartsWith("Luck: the squad has its first fusion (guaranteed)"));
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -61,7 +62,9 @@ public class RelicTests
     {
         game.NewRun();
         var ana = Game.AddScout("Ana");
-        BloodMoon.ShareRelic(RelicGem.Tenacity, ana.photonView.OwnerActorNr);
+        // Ana binds a relic on her machine, whose plug-in tells the room (its relic-taken event).
+        int actor = ana.photonView.OwnerActorNr;
+        PhotonNetwork.ReceiveEvent(actor, 179, new object[] { 0f, "Ana", (int)RelicGem.Tenacity, actor, true, false });
         Engine.Run(1.6f);
         Assert.True(ChoiceScreen.IsOpen);
         Hands.Take(Key.Digit2);

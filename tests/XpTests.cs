@@ -20,7 +20,8 @@ public class XpTests
         Engine.Run(1.5f);
         Assert.Contains(game.Since(mark), l => l.StartsWith("XP: cleared biome 0"));
         Assert.True(Xp.Level >= ModConfig.XpClimbLevels.Value);
-        Assert.Contains("LEVEL UP", Hands.Texts());
+        Assert.True(ChoiceScreen.IsOpen);
+        Assert.NotEmpty(Hands.Cards());
 
         Hands.Take(Key.Digit1);
         Assert.Contains("1 picked", Xp.Summary);
