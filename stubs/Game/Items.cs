@@ -1,6 +1,7 @@
 // Stand-in for the game's items (global namespace): Item and its instance data, item slots and the
 // local Player's inventory, the item database, and the item actions that run when an item is used
-// (each RunAction does its plain effect). Item data (which items exist) is in GameData.cs.
+// (each RunAction does its plain effect); a thrown item flies and lands on the flat ground. Item data
+// (which items exist) is in GameData.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -191,6 +192,7 @@ public class Item : MonoBehaviourPun
         holderCharacter = null;
         if (thrower != null && thrower.data.currentItem == this)
         {
+            // Let go of first, so emptying the hand does not destroy the item in flight.
             thrower.data.currentItem = null;
             thrower.player?.EmptySlot(thrower.refs.items.currentSelectedSlot);
             thrower.refs.items.EquipSlot(Optionable<byte>.None);
