@@ -1,7 +1,6 @@
 // Stand-in for Unity's Input System (UnityEngine.InputSystem) and immediate-mode GUI (UnityEngine):
 // keys and the mouse are state that the host sets (Keyboard.current.Press, Mouse.current.leftButton.Press,
-// Mouse.current.scroll.Set);
-// a key pressed before a frame reads wasPressedThisFrame during that frame.
+// Mouse.current.scroll.Set); a key pressed before a frame reads wasPressedThisFrame during that frame.
 using System;
 using System.Collections.Generic;
 
