@@ -258,8 +258,8 @@ public class MushroomZombie : MonoBehaviourPun
     /// <summary>
     /// Wakes up over initialWakeUpTime, then chases its target: walking, sprinting once it has chased for
     /// chaseTimeBeforeSprint within zombieSprintDistance, and lunging from zombieLungeDistance for lungeTime.
-    /// A lunge that reaches the target bites and lies it down for biteStunTime; one that misses for a few
-    /// seconds; it rests lungeRecoveryTime before lunging again. A knocked-down zombie does not move.
+    /// After a lunge that bites its target the zombie lies down for biteStunTime, after one that misses for a
+    /// few seconds, and rests lungeRecoveryTime before lunging again. A knocked-down zombie does not move.
     /// </summary>
     private void Update()
     {
