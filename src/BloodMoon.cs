@@ -23,7 +23,7 @@ namespace PeakRoguelike
         internal const float SafetySeconds = 30f;     // no new moon this soon after one sets
         private static BloodMoon instance;
 
-        private const Biome.BiomeType MesaBiome = (Biome.BiomeType)6;
+        internal const Biome.BiomeType MesaBiome = (Biome.BiomeType)6;
         private const Biome.BiomeType GloomBiome = (Biome.BiomeType)8;
         private const CharacterAfflictions.STATUSTYPE GlassStatus = (CharacterAfflictions.STATUSTYPE)13;
 

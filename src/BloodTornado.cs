@@ -197,7 +197,7 @@ namespace PeakRoguelike
             // Order matters: the Shore and Caldera biome check wins over the segment checks below.
             if (biome == Biome.BiomeType.Shore || biome == Biome.BiomeType.Caldera) return Look.Gloom;
             if (seg == Segment.Caldera || seg == Segment.TheKiln || biome == Biome.BiomeType.KilnIntro) return Look.Fire;
-            if (biome == Biome.BiomeType.Volcano) return Look.Sand;
+            if (biome == Biome.BiomeType.Volcano || biome == BloodMoon.MesaBiome) return Look.Sand;
             return Look.Snow;
         }
 

@@ -470,8 +470,9 @@ public class SkyDrop : MonoBehaviour, IPunInstantiateMagicCallback
         if (glow != null)
             glow.intensity = 5f + 2.5f * Mathf.Sin(Time.time * 2.2f);
 
-        // Once the pack is being opened the smoke stops and the glow goes out, on every client.
-        if (luggage == null || luggage.state != Luggage.LuggageState.OPENING) return;
+        // Once the pack is no longer closed (opening, or opened straight away by the plug-in's own
+        // OpenForMe) the smoke stops and the glow goes out, on every client.
+        if (luggage == null || luggage.state == Luggage.LuggageState.CLOSED) return;
         // Set once, so the smoke is stopped and the marker destroyed only one time. The 8 s delay
         // lets the smoke already emitted fade out.
         markerOff = true;

@@ -25,7 +25,8 @@ internal static class SunMarks
         else if (tree is TreeId.Voltree or TreeId.Blazebloom
             || item.GetComponent<JetpackItem>() != null) k = RelicGem.Initiative;
         // Anything that grants infinite stamina.
-        else if (item.GetComponents<Action_ApplyAffliction>().Any(a =>
+        else if (item.GetComponent<Action_ApplyInfiniteStamina>() != null
+            || item.GetComponents<Action_ApplyAffliction>().Any(a =>
             a.affliction is Peak.Afflictions.Affliction_InfiniteStamina
             || (a.extraAfflictions != null && a.extraAfflictions.Any(x => x is Peak.Afflictions.Affliction_InfiniteStamina)))) k = RelicGem.Ambition;
         // Everything else with more than one use is goods.

@@ -133,6 +133,17 @@ public class RunPartsTests
     }
 
     [Fact]
+    public void ABloodTornadoOnTheMesaComesAsSand()
+    {
+        game.NewRun("Level_1");
+        Game.Reach(Segment.Alpine);
+        Engine.Frame();
+        BloodTornado.Spawn(30f, true);
+        Engine.Frame();
+        Assert.Contains(game.Log, l => l.StartsWith("Blood moon tornado (Sand,"));
+    }
+
+    [Fact]
     public void ItemDumpLogsTheDatabaseOnce()
     {
         game.NewRun();

@@ -44,6 +44,13 @@ public class SunTests
     }
 
     [Fact]
+    public void UnderTheYellowSunTheEnergyDrinksInfiniteStaminaMarksItsName()
+    {
+        var me = OnTheShoreOffSafeGround();
+        Assert.StartsWith("<color=#FF4A3A>", Hands.Hold(me, "EnergyDrink").GetItemName());
+    }
+
+    [Fact]
     public void OnTheYellowShoreSprintingWithNoStaminaLeftMakesTheScoutDrowsy()
     {
         var me = OnTheShoreOffSafeGround();

@@ -33,6 +33,22 @@ public class SupplyDropTests
     }
 
     [Fact]
+    public void TheDropsSmokeStopsOnceItsCardIsClaimed()
+    {
+        var me = game.NewRun();
+        Hands.Hold(me, "Flare").GetComponent<Flare>().LightFlare();
+        Engine.Run(13f);
+        var drop = Object.FindObjectsByType<SkyDrop>(FindObjectsSortMode.None).Single().GetComponent<Luggage>();
+        Assert.NotEmpty(drop.GetComponentsInChildren<ParticleSystem>());
+        drop.Interact_CastFinished(me);
+        Engine.Frame();
+        Hands.Take(UnityEngine.InputSystem.Key.Digit1);
+        // The smoke already emitted fades for 8 s before the marker goes.
+        Engine.Run(9f);
+        Assert.Empty(drop.GetComponentsInChildren<ParticleSystem>());
+    }
+
+    [Fact]
     public void TheTimedDropComesAfterItsIntervalOutOnTheMountainButNotOnTheShore()
     {
         var me = game.NewRun();
