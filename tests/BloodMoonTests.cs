@@ -40,6 +40,22 @@ public class BloodMoonTests
     }
 
     [Fact]
+    public void OnceABloodMoonHasSetTheGamesMoonCrossesTheSkyAgain()
+    {
+        game.NewRun();
+        BloodMoon.DevStart(1);
+        Engine.Run(2f);
+        BloodMoon.DevStart(0);
+        Engine.Run(6f);
+        var dnm = DayNightManager.instance;
+        float Height() => Mathf.Asin(-dnm.moon.transform.forward.y) * Mathf.Rad2Deg;
+        float dusk = Height();
+        dnm.setTimeOfDay(0f);
+        Engine.Frame();
+        Assert.True(Height() > dusk + 30f, $"moon at {Height():0.0} degrees at midnight, {dusk:0.0} at dusk");
+    }
+
+    [Fact]
     public void UsingTheCursedSkullRaisesABloodEclipseByDay()
     {
         var me = game.NewRun();

@@ -33,6 +33,28 @@ public class FoodTests
     }
 
     [Fact]
+    public void WithTheCookingBadgeFoodCookedOverTheFireFillsMoreThanRawFood()
+    {
+        var me = game.NewRun();
+        Badges.Take(BadgeId.Cooking, "");
+        Hands.Hold(me, "PortableStove").FinishCastPrimary();
+        Engine.Frame();
+        var stove = Object.FindObjectsByType<Campfire>(FindObjectsSortMode.None).Single(f => f.name.Contains("Stove"));
+        var aff = me.refs.afflictions;
+        float Eat(bool cook)
+        {
+            aff.AddStatus(CharacterAfflictions.STATUSTYPE.Hunger, 1f);
+            float before = aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger);
+            var food = Hands.Hold(me, "RedBerry");
+            if (cook) { stove.Interact(me); stove.Interact_CastFinished(me); }
+            food.FinishCastPrimary();
+            Engine.Frame();
+            return before - aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger);
+        }
+        Assert.Equal(Eat(false) * BadgeFoodPatches.More, Eat(true), 2);
+    }
+
+    [Fact]
     public void EachBiteOfScoutCookiesHealsGlassAndInjury()
     {
         var me = game.NewRun();

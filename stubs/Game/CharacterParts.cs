@@ -86,9 +86,14 @@ public class CharacterMovement : MonoBehaviour
         if (ip != null && ip.usePrimaryIsPressed && character.data.currentItem != null
             && character.data.currentItem.GetComponent<JetpackItem>() != null) TryJetpack();
         if (ip != null && ip.jumpWasPressed && character.data.isGrounded) JumpRpc(false);
-        if (ip == null || ip.movementInput.sqrMagnitude < 0.01f) return;
         var rb = character.refs.hip != null ? character.refs.hip.GetComponent<Rigidbody>() : null;
         if (rb == null) return;
+        if (ip == null || ip.movementInput.sqrMagnitude < 0.01f)
+        {
+            // A grounded scout who lets go of the keys stops where they stand.
+            if (ip != null && character.data.isGrounded) rb.velocity = new Vector3(0f, rb.velocity.y, 0f);
+            return;
+        }
         var flat = character.data.lookDirection_Flat;
         var right = Vector3.Cross(Vector3.up, flat);
         var dir = (flat * ip.movementInput.y + right * ip.movementInput.x).normalized;

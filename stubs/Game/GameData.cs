@@ -90,6 +90,8 @@ public static class GameData
         item.totalUses = uses;
         item.itemTags = tags;
         parts?.Invoke(go);
+        // Food cooks over a fire.
+        if ((tags & Item.ItemTags.Food) != 0) go.AddComponent<ItemCooking>();
         var loot = go.AddComponent<LootData>();
         loot.spawnLocations = pools;
         loot.Rarity = rarity;

@@ -144,9 +144,12 @@ public static class Game
 
         var dnm = Make<DayNightManager>("DayNight");
         dnm.gameObject.AddComponent<PhotonView>();
+        // The sun and the moon hang under the earth, which the cycle turns.
+        dnm.earth = new GameObject("Earth").transform;
+        dnm.earth.SetParent(dnm.transform, false);
+        sun.transform.SetParent(dnm.earth, false);
         dnm.sun = sun;
-        dnm.moon = Make<Light>("Moon", new Vector3(0f, 100f, 0f), dnm.transform);
-        dnm.earth = dnm.transform;
+        dnm.moon = Make<Light>("Moon", new Vector3(0f, 100f, 0f), dnm.earth);
         dnm.lensFlare = Make<UnityEngine.Rendering.LensFlareComponentSRP>("Flare", default, dnm.transform);
         dnm.lensFlare.lensFlareData = ScriptableObject.CreateInstance<UnityEngine.Rendering.LensFlareDataSRP>();
         dnm.lensFlare.lensFlareData.elements = new[] { new UnityEngine.Rendering.LensFlareDataElementSRP() };

@@ -70,7 +70,7 @@ public class PeakSequence : MonoBehaviour { }
 public class DayNightManager : MonoBehaviourPun
 {
     public static DayNightManager instance;
-    public float timeOfDay = 9f, dayStart = 5f, dayEnd = 21f, dayLengthInMinutes = 20f, dayNightRatio = 1f, rotDir = 1f;
+    public float timeOfDay = 9f, dayStart = 6f, dayEnd = 18f, dayLengthInMinutes = 20f, dayNightRatio = 1f, rotDir = 1f;
     public int dayCount = 1;
     public float isDay = 1f;
     public Light sun, moon;
@@ -113,19 +113,21 @@ public class DayNightManager : MonoBehaviourPun
         UpdateCycle();
     }
 
-    /// <summary>Day or night, and the sun and moon that go with it.</summary>
+    /// <summary>Day or night: the earth turns with the hour, carrying the sun and the moon (each at a
+    /// fixed local rotation under it), and the sky takes the hour's colours.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCycle()
     {
         bool day = timeOfDay >= dayStart && timeOfDay < dayEnd;
         isDay = day ? 1f : 0f;
-        // The sun climbs from the horizon at dayStart, stands overhead at midday and sets at dayEnd,
-        // then passes under the world by night; the moon runs opposite it.
-        float night = 24f - (dayEnd - dayStart);
-        float angle = day ? (timeOfDay - dayStart) / (dayEnd - dayStart) * 180f
-            : 180f + Mathf.Repeat(timeOfDay - dayEnd, 24f) / Mathf.Max(0.01f, night) * 180f;
-        if (sun != null) sun.transform.rotation = Quaternion.Euler(angle, 0f, 0f);
-        if (moon != null) moon.transform.rotation = Quaternion.Euler(angle - 180f, 0f, 0f);
+        // The day's arc runs from dayStart (sun on the horizon) through noon to dayEnd; the night's
+        // hours run it back, dayNightRatio times as fast, so the moon crosses the sky by night.
+        float t = timeOfDay / 24f, start = dayStart / 24f, end = dayEnd / 24f;
+        if (t > end) t = end - (t - end) * dayNightRatio;
+        else if (t < start) t = start + (start - t) * dayNightRatio;
+        if (earth != null)
+            earth.rotation = Quaternion.Euler(highNoonRotation + new Vector3(0f, 0f, angleOffsetZ.Evaluate(timeOfDay / 24f))) *
+                             Quaternion.Euler((t * rotDir - 0.5f) * 360f, 0f, 0f);
         if (sun != null)
         {
             sun.enabled = day;
@@ -137,7 +139,14 @@ public class DayNightManager : MonoBehaviourPun
             moon.enabled = !day;
             moon.intensity = day ? 0f : 0.4f;
         }
+        Shader.SetGlobalColor("SkyTopColor", Color.Lerp(day ? DayTop : NightTop, specialTopColor, specialDaySkyBlend));
+        Shader.SetGlobalColor("SkyMidColor", Color.Lerp(day ? DayMid : NightMid, specialMidColor, specialDaySkyBlend));
+        Shader.SetGlobalColor("SkyBottomColor", Color.Lerp(day ? DayBottom : NightBottom, specialBottomColor, specialDaySkyBlend));
     }
+
+    private static readonly Color DayTop = new Color(0.25f, 0.45f, 0.85f), DayMid = new Color(0.55f, 0.7f, 0.9f),
+        DayBottom = new Color(0.8f, 0.85f, 0.9f), NightTop = new Color(0.02f, 0.03f, 0.08f),
+        NightMid = new Color(0.05f, 0.06f, 0.12f), NightBottom = new Color(0.08f, 0.08f, 0.14f);
 }
 
 public class Campfire : MonoBehaviourPun
