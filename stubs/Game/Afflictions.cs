@@ -132,7 +132,7 @@ namespace Peak.Afflictions
 {
     public abstract class Affliction
     {
-        public enum AfflictionType { InfiniteStamina, Invincibility, HealAll, Chaos, FasterBoi, AdjustStatusOverTime, RadiateInfiniteStam, NoHunger }
+        public enum AfflictionType { InfiniteStamina, Invincibility, HealAll, Chaos, FasterBoi, AdjustStatusOverTime, RadiateInfiniteStam, NoHunger, Sunscreen }
         public float totalTime;
         public float timeElapsed;
         public Character character;
@@ -176,16 +176,20 @@ namespace Peak.Afflictions
         public CharacterAfflictions.STATUSTYPE statusType;
         public float statusPerSecond;
         public override AfflictionType GetAfflictionType() => AfflictionType.AdjustStatusOverTime;
-        // Cooling the heat over time is sunscreen's work: the scout wears it meanwhile.
-        private bool Sunscreen => statusType == CharacterAfflictions.STATUSTYPE.Hot && statusPerSecond < 0f;
-        public override void OnApplied() { if (Sunscreen) character.data.wearingSunscreen = true; }
-        public override void OnRemoved() { if (Sunscreen) character.data.wearingSunscreen = false; }
         public override void UpdateEffect()
         {
             var a = character.refs.afflictions;
             if (statusPerSecond > 0f) a.AddStatus(statusType, statusPerSecond * Time.deltaTime);
             else a.SubtractStatus(statusType, -statusPerSecond * Time.deltaTime);
         }
+    }
+
+    /// <summary>The scout wears sunscreen for its time.</summary>
+    public class Affliction_Sunscreen : Affliction
+    {
+        public override AfflictionType GetAfflictionType() => AfflictionType.Sunscreen;
+        public override void OnApplied() => character.data.wearingSunscreen = true;
+        public override void OnRemoved() => character.data.wearingSunscreen = false;
     }
 
     public class Affliction_FasterBoi : Affliction

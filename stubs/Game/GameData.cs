@@ -122,6 +122,13 @@ public static class GameData
         ["Binoculars"] = "Jumelles", ["Compass"] = "Boussole", ["Frisbee"] = "Frisbee", ["BingBong"] = "Bing Bong",
     };
 
+    private static readonly CharacterAfflictions.STATUSTYPE[] CureAllCures =
+    {
+        CharacterAfflictions.STATUSTYPE.Injury, CharacterAfflictions.STATUSTYPE.Cold, CharacterAfflictions.STATUSTYPE.Poison,
+        CharacterAfflictions.STATUSTYPE.Crab, CharacterAfflictions.STATUSTYPE.Drowsy, CharacterAfflictions.STATUSTYPE.Hot,
+        CharacterAfflictions.STATUSTYPE.Spores, CharacterAfflictions.STATUSTYPE.Web,
+    };
+
     private static void Consumable(GameObject go) => go.AddComponent<Action_Consume>();
     private static void Uses(GameObject go) => go.AddComponent<Action_ReduceUses>().consumeOnFullyUsed = true;
     private static void Status(GameObject go, CharacterAfflictions.STATUSTYPE type, float change)
@@ -153,7 +160,8 @@ public static class GameData
         Add("Lantern", "Lantern", g => { var l = g.AddComponent<Lantern>(); l.lanternLight = g.AddComponent<Light>(); g.AddComponent<Action_LightLantern>(); g.AddComponent<StatusField>(); g.AddComponent<Peak.GloomSafeZone>(); }, Crates, Rarity.Uncommon);
         Add("Lantern_Faerie", "Faerie Lantern", g => { var l = g.AddComponent<Lantern>(); l.lanternLight = g.AddComponent<Light>(); g.AddComponent<Action_LightLantern>(); g.AddComponent<StatusField>(); g.AddComponent<DispelFogField>(); }, 0, Rarity.Epic);
         Add("Antidote", "Antidote", g => { Status(g, CharacterAfflictions.STATUSTYPE.Poison, -1f); Consumable(g); }, Crates, Rarity.Uncommon);
-        Add("CureAll", "Cure-All", g => { Status(g, CharacterAfflictions.STATUSTYPE.Injury, -1f); g.AddComponent<Action_ClearAllStatus>(); g.AddComponent<Breakable>(); Consumable(g); }, 0, Rarity.Epic);
+        // The Cure-All cures each ailment and pulls out the thorns: the same dose whether drunk or splashed.
+        Add("CureAll", "Cure-All", g => { foreach (var t in CureAllCures) Status(g, t, -1f); g.AddComponent<Action_AddOrRemoveThorns>().thornCount = -20; g.AddComponent<Breakable>(); Consumable(g); }, 0, Rarity.Epic);
         Add("Jetpack", "Jetpack", g => g.AddComponent<JetpackItem>(), 0, Rarity.Legendary);
         Add("ScoutEffigy", "Scout Effigy", g => g.AddComponent<ScoutEffigy>(), 0, Rarity.Legendary);
         Add("PandorasBox", "Pandora's Lunchbox", g => { Affliction(g, new Affliction_Chaos(0.4f, 0.3f, 0.3f, 0.25f)); Consumable(g); }, 0, Rarity.Epic);
@@ -172,7 +180,7 @@ public static class GameData
         Add("Flare", "Flare", g => g.AddComponent<Flare>().flareVFXPrefab = Resources.Load<GameObject>("FlareSmoke"), Crates);
         Add("Backpack", "Backpack", g => ((Backpack)g.GetComponent<Item>()).backpackType = BackpackSlot.BackpackType.Backpack, Crates, Rarity.Uncommon, kind: typeof(Backpack));
         Add("Fannypack", "Fanny Pack", g => ((Backpack)g.GetComponent<Item>()).backpackType = BackpackSlot.BackpackType.Fannypack, Crates, kind: typeof(Backpack));
-        Add("Sunscreen", "Sunscreen", g => { Affliction(g, new Affliction_AdjustStatusOverTime { totalTime = 60f, statusType = CharacterAfflictions.STATUSTYPE.Hot, statusPerSecond = -0.01f }); Consumable(g); }, 0);
+        Add("Sunscreen", "Sunscreen", g => { Affliction(g, new Affliction_Sunscreen { totalTime = 60f }); Consumable(g); }, 0);
         Add("ShelfShroom", "Shelf Shroom", g => { g.AddComponent<ShelfShroom>(); Hunger(g, 0.1f); Consumable(g); }, Crates);
         Add("CloudFungus", "Cloud Fungus", g => g.AddComponent<CloudFungus>(), Crates);
         Add("Parasol", "Parasol", g => { g.AddComponent<Parasol>(); g.AddComponent<ItemCooking>(); }, Crates, Rarity.Uncommon);
