@@ -108,6 +108,9 @@ public class Character : MonoBehaviourPun
         c.refs.view = view;
         c.refs.afflictions = go.AddComponent<CharacterAfflictions>();
         c.refs.movement = go.AddComponent<CharacterMovement>();
+        c.refs.movement.boostPlayer = new[] { GameData.Sfx("Au_Boost") };
+        c.refs.afflictions.fullPetrifySFX = GameData.Sfx("Au_Petrify_Full");
+        c.refs.afflictions.injuryPetrify = GameData.Sfx("Au_Petrify_Injury");
         c.refs.climbing = go.AddComponent<CharacterClimbing>();
         c.refs.ropeHandling = go.AddComponent<CharacterRopeHandling>();
         c.refs.vineClimbing = go.AddComponent<CharacterVineClimbing>();

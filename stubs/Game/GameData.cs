@@ -1,7 +1,8 @@
 // Stand-in for the game's data (global namespace): the item database with the items the plug-in
 // looks up (by role, component and prefab name), their loot pools, and the other prefabs the game
 // spawns by name (tied balloons, tornadoes, zombies, placed ropes and pitons); the game's text table
-// with the items' names in English and French, and its badges with blank pictures.
+// with the items' names in English and French, its badges with blank pictures, and its sounds as
+// silent placeholder clips.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,6 +45,26 @@ public static class GameData
         return go;
     }
 
+    // The game's sounds are silent placeholder clips under the game's names.
+    private static AudioClip Clip(string name, float seconds)
+    {
+        var clip = AudioClip.Create(name, (int)(seconds * 44100), 1, 44100, false);
+        Resources.Register(clip);
+        return clip;
+    }
+
+    private static readonly Dictionary<string, SFX_Instance> sounds = new Dictionary<string, SFX_Instance>();
+
+    /// <summary>One of the game's sound effects, made once.</summary>
+    public static SFX_Instance Sfx(string name)
+    {
+        if (sounds.TryGetValue(name, out var sfx)) return sfx;
+        sfx = ScriptableObject.CreateInstance<SFX_Instance>();
+        sfx.name = name;
+        sfx.clips = new[] { Clip(name, 1f) };
+        return sounds[name] = sfx;
+    }
+
     private static void Prefabs()
     {
         var tied = Prefab("TiedBalloon", typeof(PhotonView), typeof(TiedBalloon));
@@ -66,6 +87,17 @@ public static class GameData
         Prefab("FlareSmoke", typeof(ParticleSystem));
         Prefab("RopeAnchorWithRope");
         Prefab("RopeAnchorWithRopeAnti");
+        // The loading screen's plane, whose longest clip is its engine.
+        var plane = Prefab("LoadingScreenPlane", typeof(LoadingScreen));
+        var engine = new GameObject("Engine", typeof(AudioSource));
+        engine.transform.SetParent(plane.transform, false);
+        engine.GetComponent<AudioSource>().clip = Clip("Au_Airplane_Engine", 20f);
+        var loading = ScriptableObject.CreateInstance<LoadingScreenHandler>();
+        loading.loadingScreenPrefabPlane = plane.GetComponent<LoadingScreen>();
+        Resources.Register(loading);
+        // The rock impacts and debris whooshes that the game loads.
+        foreach (var name in new[] { "Au_Explosion_Deep", "Au_explosionRock1", "Au_ExplosionLayer1", "Au_Destroy_Stone2_1",
+                     "Au_Destroy_Stone2_2", "rocket BOOM", "Au_Passby_Debris1", "Au_Passby_Debris3" }) Clip(name, 2f);
         Prefab("ShittyPiton", typeof(ShittyPiton)).GetComponent<ShittyPiton>().crack = Prefab("PitonCrack");
         // The badges the game awards, by achievement, each with a blank picture.
         Prefab("BadgeManager", typeof(BadgeManager)).GetComponent<BadgeManager>().badgeData =

@@ -215,7 +215,7 @@ public static class Game
         top.transform.position = new Vector3(0f, 0f, z + SectionLength - 10f);
         var fire = Make<Campfire>("Campfire", top.transform.position, top.transform);
         fire.gameObject.AddComponent<PhotonView>();
-        fire.moraleBoost = new[] { ScriptableObject.CreateInstance<SFX_Instance>() };
+        fire.moraleBoost = new[] { GameData.Sfx("Au_Campfire_Morale") };
         return new MapSegment { biome = biome, segmentParent = parent, segmentCampfire = top, reconnectSpawnPos = spawn };
     }
 
