@@ -27,4 +27,22 @@ public class AmbianceTests
         }
         finally { ModConfig.MenuFilter.Value = 0f; }
     }
+
+    [Fact]
+    public void TheTitlesLogoGetsARedHaloBehindItWhenSet()
+    {
+        ModConfig.MenuLogoGlow.Value = 0.5f;
+        try
+        {
+            // A new visit to the title, from the airport.
+            SceneManager.LoadScene("Airport");
+            Engine.Run(0.6f);
+            SceneManager.LoadScene("Title");
+            Engine.Run(1f);
+            var halo = GameObject.Find("PEAK Roguelike - Logo Glow");
+            Assert.Equal(GameObject.Find("Logo").transform.GetSiblingIndex() - 1, halo.transform.GetSiblingIndex());
+            Assert.NotNull(halo.GetComponent<UnityEngine.UI.Image>().sprite);
+        }
+        finally { ModConfig.MenuLogoGlow.Value = (float)ModConfig.MenuLogoGlow.DefaultValue; }
+    }
 }

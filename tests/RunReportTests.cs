@@ -28,6 +28,11 @@ public class RunReportTests
         Assert.Contains("Crates opened  1", texts);
         Assert.Contains("Patched Airfoil", texts);
         Assert.Equal("TIMELINE", button.GetComponentInChildren<TMPro.TMP_Text>().text);
+        // Written on the results screen's own paper, drawn over it.
+        var paper = Object.FindFirstObjectByType<EndScreen>().transform.Find("Paper");
+        var page = paper.parent.Find("RunReport");
+        Assert.Same(paper.GetComponent<Image>().sprite, page.GetComponent<Image>().sprite);
+        Assert.True(page.GetSiblingIndex() > paper.GetSiblingIndex());
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for the game's own screens (global namespace): the in-run HUD (GUIManager with its
 // stamina bar, pocket boxes and prompts, which the plug-in clones), the boarding pass at the
-// airport, the end screen, the version label and the localised text tables. Built as plain UI
+// airport, the end screen on its sheet of paper, the version label and the localised text tables. Built as plain UI
 // objects; nothing is drawn.
 using System;
 using System.Collections.Generic;
@@ -249,8 +249,15 @@ public class EndScreen : MonoBehaviour
         var root = new GameObject("EndScreen", typeof(RectTransform));
         root.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
         var screen = root.AddComponent<EndScreen>();
-        screen.timelinePanel = GUIManager.Rect(root.transform, "Timeline");
-        screen.endTime = GUIManager.Rect(root.transform, "EndTime").gameObject.AddComponent<TextMeshProUGUI>();
+        // The stock page: a sheet of paper with the timeline and the end time written on it.
+        var paper = GUIManager.Rect(root.transform, "Paper");
+        paper.sizeDelta = new Vector2(660f, 730f);
+        paper.gameObject.AddComponent<Image>().sprite = Sprite.Create(new Texture2D(8, 8) { name = "Paper" }, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f));
+        screen.timelinePanel = GUIManager.Rect(paper, "Timeline");
+        screen.timelinePanel.sizeDelta = new Vector2(560f, 160f);
+        screen.timelinePanel.anchoredPosition = new Vector2(0f, 120f);
+        screen.endTime = GUIManager.Rect(paper, "EndTime").gameObject.AddComponent<TextMeshProUGUI>();
+        ((RectTransform)screen.endTime.transform).anchoredPosition = new Vector2(0f, -150f);
         screen.buttons = GUIManager.Rect(root.transform, "Buttons").gameObject;
         var next = GUIManager.Rect(screen.buttons.transform, "Next");
         screen.nextButton = next.gameObject.AddComponent<Button>();

@@ -1,4 +1,4 @@
-// Stand-in for the game's start and its scenes (global namespace): the title screen, the airport
+// Stand-in for the game's start and its scenes (global namespace): the title screen and its logo, the airport
 // and a mountain level with its sections, campfires, crates, statues, day and night, the HUD and
 // the Scoutmaster. The host (example/ and the tests) boots the game, loads scenes and spawns scouts
 // through these calls, as the real game and its players would.
@@ -127,7 +127,15 @@ public static class Game
         var sun = Make<Light>("Sun", new Vector3(0f, 100f, 0f));
         sun.type = LightType.Directional;
         RenderSettings.sun = sun;
-        if (scene == "Title") { Make<Canvas>("Logo"); return; }
+        if (scene == "Title")
+        {
+            // The title's logo: a blank placeholder picture.
+            var logo = GUIManager.Rect(Make<Canvas>("Menu").transform, "Logo");
+            logo.sizeDelta = new Vector2(512f, 256f);
+            logo.gameObject.AddComponent<UnityEngine.UI.Image>().sprite =
+                Sprite.Create(new Texture2D(512, 256) { name = "Logo" }, new Rect(0f, 0f, 512f, 256f), new Vector2(0.5f, 0.5f));
+            return;
+        }
 
         var utils = Make<GameUtils>("GameUtils");
         utils.gameObject.AddComponent<PhotonView>();
