@@ -1,7 +1,7 @@
 // Stand-in for the game's own screens (global namespace): the in-run HUD (GUIManager with its
 // stamina bar, pocket boxes and prompts, which the plug-in clones), the boarding pass at the
-// airport, the end screen on its sheet of paper, the version label and the localised text tables. Built as plain UI
-// objects; nothing is drawn.
+// airport, the end screen on its sheet of paper, the version label and the localised text tables.
+// Built as plain UI objects; nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,7 @@
-// Stand-in for the game's start and its scenes (global namespace): the title screen and its logo, the airport
-// and a mountain level with its sections, campfires, crates, statues, day and night, the HUD and
-// the Scoutmaster. The host (example/ and the tests) boots the game, loads scenes and spawns scouts
-// through these calls, as the real game and its players would.
+// Stand-in for the game's start and its scenes (global namespace): the title screen and its logo,
+// the airport and a mountain level with its sections, campfires, crates, statues, day and night,
+// the HUD and the Scoutmaster. The host (example/ and the tests) boots the game, loads scenes and
+// spawns scouts through these calls, as the real game and its players would.
 using System;
 using System.Linq;
 using BepInEx;
