@@ -252,7 +252,8 @@ public class EndScreen : MonoBehaviour
         // The stock page: a sheet of paper with the timeline and the end time written on it.
         var paper = GUIManager.Rect(root.transform, "Paper");
         paper.sizeDelta = new Vector2(660f, 730f);
-        paper.gameObject.AddComponent<Image>().sprite = Sprite.Create(new Texture2D(8, 8) { name = "Paper" }, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f));
+        paper.gameObject.AddComponent<Image>().sprite =
+            Sprite.Create(new Texture2D(8, 8) { name = "Paper" }, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f));
         screen.timelinePanel = GUIManager.Rect(paper, "Timeline");
         screen.timelinePanel.sizeDelta = new Vector2(560f, 160f);
         screen.timelinePanel.anchoredPosition = new Vector2(0f, 120f);

@@ -558,7 +558,7 @@ public class Action_AddOrRemoveThorns : ItemAction
 {
     public int thornCount;
     // A negative count pulls that many thorns out.
-    public override void RunAction() { for (int k = thornCount; k < 0 && character != null; k++) character.refs.afflictions.RemoveRandomThornLinq(0); }
+    public override void RunAction() { for (int k = thornCount; k < 0; k++) character?.refs.afflictions.RemoveRandomThornLinq(0); }
 }
 public class Action_ConstructableScoutCannonScroll : ItemAction { }
 public class Actions_Binoculars : ItemAction { }
