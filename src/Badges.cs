@@ -469,8 +469,8 @@ class Badges : MonoBehaviour
         CharacterAfflictions.STATUSTYPE.Thorns, CharacterAfflictions.STATUSTYPE.Web, CharacterAfflictions.STATUSTYPE.Crab,
     };
 
-    // Is another living scout within 15m?
-    internal static bool Company(Character me) => Squad.Alive().Any(c => c != me && Vector3.Distance(c.Center, me.Center) <= 15f);
+    // Is another living scout within 24m?
+    internal static bool Company(Character me) => Squad.Alive().Any(c => c != me && Vector3.Distance(c.Center, me.Center) <= 24f);
 
     internal sealed class Def
     {

@@ -57,4 +57,23 @@ public class BlessingTests
         Assert.Equal(0.15f, Added(Status.Cold), 4);
         Assert.Equal(0.2f, Added(Status.Injury), 4);
     }
+
+    [Fact]
+    public void WithFirstAidAFallHurtsLessWhenAnotherScoutIsWithinTheCardsRange()
+    {
+        var me = game.NewRun();
+        Badges.Take(BadgeId.FirstAid, "");
+        var aff = me.refs.afflictions;
+        float Fall()
+        {
+            float before = aff.GetCurrentStatus(Status.Injury);
+            me.WarpPlayerRPC(me.Center + Vector3.up * 40f, false);
+            Engine.Run(4f);
+            return aff.GetCurrentStatus(Status.Injury) - before;
+        }
+        float alone = Fall();
+        // The card promises company within 24m; Ana stands 20m off.
+        Game.AddScout("Ana", me.transform.position + Vector3.right * 20f);
+        Assert.Equal(alone * BadgeFoodPatches.Less, Fall(), 3);
+    }
 }
