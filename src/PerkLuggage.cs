@@ -40,7 +40,7 @@ public class PerkLuggage : MonoBehaviourPun
         if (!PhotonNetwork.InRoom || rolled == null || RoomKey is not { } key) return;
         // Format is "drawn|pickers|picked", e.g. cards 3 and 7, pickers 1 and 2, actor 1 done
         // gives "3,7|1,2|1". A null picker list becomes an empty middle part, which Load reads
-        // back as an empty array.
+        // back as pickers not yet known.
         string v = string.Join(",", rolled) + "|" + string.Join(",", pickers ?? System.Array.Empty<int>()) + "|" + string.Join(",", picked);
         try { PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [key] = v }); }
         catch (System.Exception e) { Plugin.Log.LogWarning("Couldn't share a crate draft: " + e.Message); }
@@ -57,12 +57,12 @@ public class PerkLuggage : MonoBehaviourPun
             {
                 static System.Collections.Generic.IEnumerable<int> Ints(string x) => x.Split(',', System.StringSplitOptions.RemoveEmptyEntries).Select(int.Parse);
                 rolled = Ints(parts[0]).Select(i => (ushort)i).ToArray();
-                pickers = Ints(parts[1]).ToArray();
+                pickers = parts[1].Length == 0 ? null : Ints(parts[1]).ToArray();
                 foreach (int a in Ints(parts[2])) picked.Add(a);
             }
             catch { rolled = null; pickers = null; picked.Clear(); return; }
         else return;
-        Plugin.Log.LogInfo($"{luggage?.displayName}: draft from the room - {rolled.Length} cards, {picked.Count}/{pickers.Length} picked.");
+        Plugin.Log.LogInfo($"{luggage?.displayName}: draft from the room - {rolled.Length} cards, {picked.Count}/{pickers?.Length ?? 0} picked.");
         if (Spent) RPC_PerkOpen();                  // everyone has already picked
         else if (picked.Any(Kit.IsMe) && !FirstCome) OpenForMe();   // we picked earlier
     }
