@@ -442,7 +442,17 @@ internal class Storage : MonoBehaviour
             {
                 if (s == null || s.IsEmpty())
                     continue;
-                Net.SpawnItem(s.GetPrefabName(), at);
+                // Only the host spawns room items, so it keeps their uses and fuel as the resize
+                // drop does; a scout asks the host for the item by name.
+                if (!PhotonNetwork.IsMasterClient)
+                    Net.SpawnItem(s.GetPrefabName(), at);
+                else
+                {
+                    var view = PhotonNetwork.InstantiateItemRoom(s.GetPrefabName(), at, Quaternion.identity, true)
+                        .GetComponent<PhotonView>();
+                    view.RPC("SetItemInstanceDataRPC", RpcTarget.All, s.data);
+                    view.RPC("SetKinematicRPC", RpcTarget.All, false, view.transform.position, view.transform.rotation);
+                }
                 at += Vector3.up * 0.4f;
             }
         }

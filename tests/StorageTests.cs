@@ -16,6 +16,12 @@ public class StorageTests
     {
         var me = game.NewRun();
         var pack = PhotonNetwork.InstantiateItemRoom("Backpack", me.Center + Vector3.forward, Quaternion.identity).GetComponent<Backpack>();
+        // The pack holds a First Aid Kit with one of its three uses left.
+        var used = new ItemInstanceData(System.Guid.NewGuid());
+        var uses = used.RegisterNewEntry<OptionableIntItemData>(DataEntryKey.ItemUses);
+        uses.HasData = true;
+        uses.Value = 1;
+        pack.GetData<BackpackData>(DataEntryKey.BackpackData).itemSlots[0].SetItem(Hands.Prefab("FirstAidKit"), used);
         pack.Interact(me);
         Engine.Frame();
         Assert.Contains("BACKPACK FOUND", Hands.Texts());
@@ -23,6 +29,9 @@ public class StorageTests
         Engine.Run(1.5f);
         Assert.Equal(3 + ModConfig.BackpackPockets.Value, me.player.itemSlots.Length);
         Assert.True(me.player.backpackSlot.IsEmpty());
+        // What was inside comes out in front of the scout as it was, not as a fresh item.
+        var kit = Item.ALL_ACTIVE_ITEMS.Single(i => i.itemID == Hands.Prefab("FirstAidKit").itemID && i.itemState == ItemState.Ground);
+        Assert.Equal(1, kit.GetData<OptionableIntItemData>(DataEntryKey.ItemUses).Value);
 
         me.RPCA_Die(me.Center);
         Engine.Run(1f);
