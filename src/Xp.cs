@@ -153,7 +153,7 @@ internal class Xp : MonoBehaviour
         // Stored as seconds already run rather than as a Time.time, because Time.time is not the
         // same after a reload. Started at 100 s and captured at 250 s, this stores 150; Restore at
         // Time.time 40 sets clockFrom to -110, so the same 150 s have passed.
-        k.Clock = i.clockFrom < 0f ? -1f : Time.time - i.clockFrom;
+        k.Clock = i.clockFrom == -1f ? -1f : Time.time - i.clockFrom;
         k.Late = i.late;
         k.LateChecked = i.lateChecked;
         k.Landed = i.landed;
@@ -232,7 +232,7 @@ internal class Xp : MonoBehaviour
     /// 150 s gone it is 1 - 150/600 = 0.75. The Max(1, …) keeps the divisor at one second or more,
     /// so a zero-minute setting can't divide by zero.
     /// </summary>
-    private float BonusLeft => clockFrom < 0f ? 1f : Mathf.Clamp01(1f - (Time.time - clockFrom) / Mathf.Max(1f, ModConfig.XpBiomeMinutes.Value * 60f));
+    private float BonusLeft => clockFrom == -1f ? 1f : Mathf.Clamp01(1f - (Time.time - clockFrom) / Mathf.Max(1f, ModConfig.XpBiomeMinutes.Value * 60f));
 
     private void Update()
     {
@@ -464,7 +464,7 @@ internal class Xp : MonoBehaviour
         if (!Ends(biome, out var summit, out var arrival, out var radius)) { return; }
 
         // Clock starts with the first sign of actually setting off.
-        if (clockFrom < 0f)
+        if (clockFrom == -1f)
         {
             float run = Vector3.Distance(me.Center, summit);
             // Biome 0 starts 12.5 units from its start point. Later biomes start when the previous
@@ -522,7 +522,7 @@ internal class Xp : MonoBehaviour
         int rested = Mathf.Max(0, ModConfig.XpCampfire.Value);
         // The pops below show the amounts before the catch-up multiplier.
         xp += Boost(bonus + rested);
-        Plugin.Log.LogInfo($"XP: cleared biome {biome} in {(clockFrom < 0f ? 0f : Time.time - clockFrom):0}s - fast clear +{bonus}, campfire +{rested} (total {xp:0}).");
+        Plugin.Log.LogInfo($"XP: cleared biome {biome} in {(clockFrom == -1f ? 0f : Time.time - clockFrom):0}s - fast clear +{bonus}, campfire +{rested} (total {xp:0}).");
         if (bonus > 0) { Pop(bonus, "fast clear", false); }
         if (rested > 0) { Pop(rested, "campfire", false); }
         Plugin.Log.LogInfo($"Biome done: {(Segment)biome} - {(fromClimb + crateXp + itemXp + bonus + rested) / PerLevel:0.##} levels "
@@ -1021,9 +1021,9 @@ internal class Xp : MonoBehaviour
         else
         {
             int bonus = Mathf.RoundToInt(BonusLeft * FastXp);
-            float left60s = clockFrom >= 0f ? Mathf.Max(0f, ModConfig.XpBiomeMinutes.Value * 60f - (Time.time - clockFrom)) : 0f;
+            float left60s = clockFrom != -1f ? Mathf.Max(0f, ModConfig.XpBiomeMinutes.Value * 60f - (Time.time - clockFrom)) : 0f;
             // 437 s left shows as 7:17.
-            string clock = clockFrom < 0f ? "" : $"   <alpha=#99>{(int)left60s / 60}:{(int)left60s % 60:00}";
+            string clock = clockFrom == -1f ? "" : $"   <alpha=#99>{(int)left60s / 60}:{(int)left60s % 60:00}";
             edge.text = $"{Loc.T("FAST CLEAR BONUS")}  +{bonus} XP{clock}";
         }
 
