@@ -319,7 +319,7 @@ internal class CurioRelics : MonoBehaviour
         Bind(c);
     }
 
-    // --- The wake notice (#51) ------------------------------------------
+    // --- The wake notice ------------------------------------------------
     //
     // On the Shore, once the player has been awake for a while and the
     // Shore's own title has finished, a banner tells them a relic is
@@ -398,7 +398,7 @@ internal class CurioRelics : MonoBehaviour
         titleDone = true;
     }
 
-    // --- Relics for late joiners (#50) -------------------------------------
+    // --- Relics for late joiners -------------------------------------------
     //
     // A player who never saw the Shore gets the pick at the next biome once
     // they have stood on flat ground for a second. Cancelling sets it aside
@@ -526,7 +526,7 @@ internal class CurioRelics : MonoBehaviour
         return m >= NearM && (kind == Curio.Binoculars || m <= FarM);
     }
 
-    // --- The walking scout (#51) ----------------------------------------
+    // --- The walking scout ----------------------------------------------
     // Marked like the others, one scout at a time. Prefers whoever is
     // passed out, then the nearest.
     private static float nextScoutPing;
@@ -701,7 +701,7 @@ internal class CurioRelics : MonoBehaviour
         }
     }
 
-    // --- Bugle: helping hands (#115) ------------------------------------
+    // --- Bugle: helping hands -------------------------------------------
     // A bugle holder's helping hand reaches 6 units instead of 4 and pulls
     // 1.5x harder, the help pose reaches out to 5.5 instead of 3.5, and a
     // carried scout weighs 4 instead of 8. The pull counts when either the

@@ -164,7 +164,7 @@ internal class Hud : MonoBehaviour
         {
             var def = Relics.Get(kv.Key, kv.Value);
 
-            // Curse stains every glance — you read the gem card first, the colour second (#7).
+            // Curse stains every glance — you read the gem card first, the colour second.
             bool cursed = RunState.IsCursed(kv.Key);
             // A cursed gem is never shown as a copy; the curse look wins.
             bool copied = !cursed && RunState.IsShared(kv.Key);
@@ -727,7 +727,7 @@ internal class Hud : MonoBehaviour
 
         float t = Time.unscaledTime;
 
-        // one banner at a time — the calm pick flow must never stack or stall (#4)
+        // one banner at a time — the calm pick flow must never stack or stall
         if (banners.Count > 0 && t >= bannerBusyUntil)
         {
             // At most one banner leaves the queue per frame, and only after the last one's busy
@@ -747,7 +747,7 @@ internal class Hud : MonoBehaviour
             // Normal popups fade in over 0.2s and calm ones over 0.5s; both fade out over 0.5s
             // after Hold. With Hold 2.4, at age 2.65 alpha is 0.5.
             float a = pp.Calm
-                ? Mathf.Clamp01(age / 0.5f) * (1f - Mathf.Clamp01((age - pp.Hold) / 0.5f)) // slow: the calm beat (#4)
+                ? Mathf.Clamp01(age / 0.5f) * (1f - Mathf.Clamp01((age - pp.Hold) / 0.5f)) // slow: the calm beat
                 : Mathf.Clamp01(age / 0.2f) * (1f - Mathf.Clamp01((age - pp.Hold) / 0.5f));
             pp.Group.alpha = a;
             if (pp.Big)
