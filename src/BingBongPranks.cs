@@ -345,7 +345,7 @@ internal static class BingBongPranks
     {
         Player p = Player.localPlayer;
         // Snapshot of matching slots before the grab lands.
-        HashSet<byte> before = p == null ? new() : p.itemSlots.Where(s => s != null && !s.IsEmpty() && (int?)s.prefab?.itemID == id)
+        HashSet<byte> before = p == null ? new() : p.itemSlots.Where(s => s != null && !s.IsEmpty() && s.prefab?.itemID == id)
             .Select(s => s.itemSlotID).ToHashSet();
         float t = 0;
         while (t < 5f)
@@ -355,8 +355,8 @@ internal static class BingBongPranks
             // Prefer a slot that wasn't one before - but a second copy of something
             // already carried still counts, so fall back to any matching slot.
             ItemSlot got = p.itemSlots.FirstOrDefault(s => s != null && !s.IsEmpty()
-                && (int?)s.prefab?.itemID == id && !before.Contains(s.itemSlotID))
-                ?? p.itemSlots.FirstOrDefault(s => s != null && !s.IsEmpty() && (int?)s.prefab?.itemID == id);
+                && s.prefab?.itemID == id && !before.Contains(s.itemSlotID))
+                ?? p.itemSlots.FirstOrDefault(s => s != null && !s.IsEmpty() && s.prefab?.itemID == id);
             // For the first 0.5 s only a new slot counts. After that, an existing matching slot is
             // accepted. Polls every 0.1 s for about 5 s.
             if (got != null && (t >= 0.5f || !before.Contains(got.itemSlotID)))

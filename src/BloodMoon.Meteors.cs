@@ -372,7 +372,7 @@ namespace PeakRoguelike
             // covered counts only non-scenery rocks.
             if (spawn == null) { if (!scenery) covered++; return; }
             if (scenery) sceneryFell++; else fell++;
-            pack.AddRange(new[] { land.x, land.y, land.z, spawn.Value.x, spawn.Value.y, spawn.Value.z, size, Mathf.Max(0f, delay), (float)seed, flags });
+            pack.AddRange(new[] { land.x, land.y, land.z, spawn.Value.x, spawn.Value.y, spawn.Value.z, size, Mathf.Max(0f, delay), seed, flags });
         }
 
         // everyone: a x,y,z,sx,sy,sz,size,delay,seed,flags pack lands here and becomes meteors

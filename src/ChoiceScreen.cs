@@ -417,7 +417,7 @@ namespace PeakRoguelike
                 // This relies on Digit1..Digit9 and Numpad1..Numpad9 being consecutive in the Key
                 // enum. Cards past the tenth have no key.
                 bool pressed = i < 9
-                    ? kb[(Key)(Key.Digit1 + i)].wasPressedThisFrame || kb[(Key)(Key.Numpad1 + i)].wasPressedThisFrame
+                    ? kb[Key.Digit1 + i].wasPressedThisFrame || kb[Key.Numpad1 + i].wasPressedThisFrame
                     : kb[Key.Digit0].wasPressedThisFrame || kb[Key.Numpad0].wasPressedThisFrame;
                 // Skipping an already selected card keeps a repeat keypress from deselecting it
                 // through Select's toggle.
