@@ -498,7 +498,6 @@ internal class Xp : MonoBehaviour
 
         if (Vector3.Distance(me.Center, arrival) > radius) { return; }
 
-        float earned;
         float fromClimb;
         if (Flat)
         {
