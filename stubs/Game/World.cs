@@ -107,7 +107,6 @@ public class DayNightManager : MonoBehaviourPun
     private void Update()
     {
         float hoursPerSecond = 24f / Mathf.Max(0.01f, dayLengthInMinutes * 60f);
-        float before = timeOfDay;
         timeOfDay += Time.deltaTime * hoursPerSecond;
         if (timeOfDay >= 24f) { timeOfDay -= 24f; dayCount++; }
         UpdateCycle();
